@@ -1,0 +1,13 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Tallavel.Exceptions
+{
+    [ExcludeFromCodeCoverage]
+    public class UnresolvableGuidException : Exception
+    {
+        public UnresolvableGuidException(string message) : base(message)
+        {
+        }
+    }
+}

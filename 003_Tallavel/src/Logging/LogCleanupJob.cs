@@ -1,0 +1,30 @@
+using System.Diagnostics.CodeAnalysis;
+using NLog;
+using Quartz;
+using Tallavel.Utilities.Api;
+
+namespace Tallavel.Logging
+{
+	[ExcludeFromCodeCoverage]
+	[DisallowConcurrentExecution]
+	public class LogCleanupJob : IJob
+	{
+		private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+
+		public void Execute(IJobExecutionContext context)
+		{
+			try
+			{
+				_logger.Info("Starting");
+
+				LoggingManager.CleanupLogDumps(40);
+			}
+			catch (System.Exception ex)
+			{
+				TelemetryApi.Instance.SendException(ex);
+
+				_logger.Error(ex);
+			}
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using NLog;
+
+namespace Tallavel.InventoryModule.Devices
+{
+	public abstract class DeviceResolver
+	{
+		protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+		protected DeviceResolver() { }
+	}
+}

@@ -1,0 +1,10 @@
+namespace Tallavel.InventoryModule.Storage.Snapshots
+{
+	public enum CompareState
+	{
+		Equal,
+		Updated,
+		Added,
+		Removed
+	}
+}

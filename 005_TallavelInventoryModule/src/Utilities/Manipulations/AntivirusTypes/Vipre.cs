@@ -1,0 +1,13 @@
+using Tallavel.InventoryModule.Storage.Models.CollectionMembers;
+
+namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
+{
+    public class Vipre : BaseAntiVirus
+    {
+        public Vipre( Software softwareEntry, string name, string vendor, string version )
+            : base( softwareEntry, name, vendor, version )
+        {
+            Vendor = "VIPRE";
+        }
+    }
+}

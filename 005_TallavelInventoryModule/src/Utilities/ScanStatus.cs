@@ -1,0 +1,11 @@
+namespace Tallavel.InventoryModule.Utilities
+{
+	public enum ScanStatus
+	{
+		Cancelled,
+		Completed,
+		Initialized,
+		Paused,
+		Running
+	}
+}

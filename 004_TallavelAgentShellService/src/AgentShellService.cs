@@ -219,13 +219,13 @@ namespace Tallavel.AgentShellService
                 case "enable_debug":
                     _logger.Info("Debug mode enabled by {0}", message.Source);
                     this.Store.EnableDebug = true;
-                    LoggingManager.SetupLoggingLevel(enableDebug: true);
+                    LoggingManager.SetupLoggingLevel(enableDebugging: true);
                     break;
 
                 case "disable_debug":
                     _logger.Info("Debug mode disabled by {0}", message.Source);
                     this.Store.EnableDebug = false;
-                    LoggingManager.SetupLoggingLevel(enableDebug: false);
+                    LoggingManager.SetupLoggingLevel(enableDebugging: false);
                     break;
 
                 case "exit":
@@ -255,7 +255,7 @@ namespace Tallavel.AgentShellService
 
         private void ScheduleRestart()
         {
-            ScheduleManager.AddSchedule(typeof(Schedule.AgentServiceRestartJob), SCHEDULE_JOB_NAME, _serviceRestartInterval);
+            ScheduleManager.AddSchedule(typeof(Schedule.AgentServiceRestartJob), SCHEDULE_JOB_NAME, _serviceRestartInterval, startNow: false);
         }
 
         private void SetupLogging()
@@ -265,7 +265,7 @@ namespace Tallavel.AgentShellService
             {
                 LoggingManager.ChangeToAssemblyDirectory();
                 LoggingManager.SetupLogging("tallavel_agent_service.log");
-                LoggingManager.SetupLoggingLevel(enableDebug: this.Store.EnableDebug);
+                LoggingManager.SetupLoggingLevel(enableDebugging: this.Store.EnableDebug);
             }
             catch (Exception ex)
             {
@@ -308,7 +308,7 @@ namespace Tallavel.AgentShellService
                 this._process = ProcessUtilities.RunProcessAsync("AgentShell.exe", null, msg =>
                 {
                     // Do nothing here
-                });
+                }, waitTime: 0);
 
                 this._process.WaitForExit();
             });

@@ -4,6 +4,7 @@ using Quartz;
 using Tallavel.CloudInventoryModule.Utilities.Api;
 using Tallavel.Utilities;
 using System.Threading;
+using System.Threading.Tasks;
 using Tallavel.CloudInventoryModule.Storage;
 
 namespace Tallavel.CloudInventoryModule.Schedule
@@ -22,7 +23,7 @@ namespace Tallavel.CloudInventoryModule.Schedule
             Mutex = new Mutex();
         }
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             lock (Mutex)
             {
@@ -39,6 +40,7 @@ namespace Tallavel.CloudInventoryModule.Schedule
                 
                 Monitor.PulseAll(Mutex);
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -148,7 +148,7 @@ namespace Tallavel.ConnectivityModule.Processors
             // The result is recorded and the reply set before saving, so a failing Save still
             // leaves the reply in place.
             Store.AddResult(new[] { result });
-            message.Output = string.Format("Url ({0}) pingable? {1}\n", result.Entry, result.Pingable);
+            message.Output = string.Format("Url ({0}) pingable? {1}\n", result.Entry.Target, result.Pingable);
             Store.Save();
         }
 
@@ -176,9 +176,9 @@ namespace Tallavel.ConnectivityModule.Processors
                 message.Output = "";
                 // The first line gets no leading break. With no results the reply is just "\n".
                 var newLine = "";
-                foreach (ConnectivityResult result in results)
+                foreach (ConnectivityResult result in results ?? new List<ConnectivityResult>())
                 {
-                    message.Output += string.Format("{0}Url ({1}) pingable? {2}",newLine, result.Entry, result.Pingable);
+                    message.Output += string.Format("{0}Url ({1}) pingable? {2}",newLine, result.Entry.Target, result.Pingable);
                     newLine = "\n";
                 }
                 message.Output += "\n";

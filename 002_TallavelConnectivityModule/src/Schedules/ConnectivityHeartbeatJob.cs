@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 
 using NLog;
 using Quartz;
@@ -8,6 +9,7 @@ using Quartz;
 using Tallavel.ConnectivityModule.Utilities;
 using Tallavel.Storage;
 using Tallavel.Utilities;
+using Tallavel.Utilities.Api;
 
 namespace Tallavel.ConnectivityModule.Schedules
 {
@@ -41,12 +43,12 @@ namespace Tallavel.ConnectivityModule.Schedules
             Mutex = new Mutex();
         }
 
-		public void Execute(IJobExecutionContext context)
+		public Task Execute(IJobExecutionContext context)
 		{
             // Without an installation identity there is nothing to report, so the run ends before
             // taking the lock.
             if (GlobalStore.Instance == null || GlobalStore.Instance.Guid == Guid.Empty)
-                return;
+                return Task.CompletedTask;
             try
             {
                 _logger.Info("Connectivity Heartbeat Starting");
@@ -54,8 +56,8 @@ namespace Tallavel.ConnectivityModule.Schedules
                 // queued.
                 if (Monitor.TryEnter(Mutex, 2000))
                 {
-                    LegacyAgentApi.Instance.StartHeartbeatAsync(true, null, null, true, HeartbeatTimeout);
-                    return;
+                    AgentApi.Default.StartHeartbeatAsync(true, null, null, true, HeartbeatTimeout);
+                    return Task.CompletedTask;
                 }
                 _logger.Warn("Skipping scheduled Connectivity Heartbeat since we couldn't get lock the schedules mutex");
             }
@@ -70,6 +72,7 @@ namespace Tallavel.ConnectivityModule.Schedules
                     Monitor.Exit(Mutex);
                 }
             }
+            return Task.CompletedTask;
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Threading.Tasks;
 using Quartz;
 using Tallavel.ConnectivityModule.Utilities;
 
@@ -8,9 +9,10 @@ namespace Tallavel.ConnectivityModule.Schedules
     [DisallowConcurrentExecution]
     public class ConnectivityJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             ConnectivityApi.Sweep();
+            return Task.CompletedTask;
         }
     }
 }

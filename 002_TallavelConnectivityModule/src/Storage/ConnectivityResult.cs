@@ -4,6 +4,8 @@ namespace Tallavel.ConnectivityModule.Storage
 {
     public class ConnectivityResult
     {
+        public ConnectivityResult() { }
+
         public ConnectivityResult(ConnectivityEntry entry, bool pingable, int responseTime)
         {
             Entry = entry;

@@ -12,7 +12,6 @@ using Tallavel.Exceptions;
 using Tallavel.Scheduler;
 using Tallavel.Storage;
 using Tallavel.Utilities.Api;
-using Tallavel.Utilities.Generic;
 using Tallavel.Utilities.JSON;
 using Convert = System.Convert;
 
@@ -211,7 +210,7 @@ namespace Tallavel.ConnectivityModule.Utilities
                             Id = Convert.ToInt32(urlEntry["id"].Value),
                             Target = Convert.ToString(urlEntry["target"].Value),
                             Threshold = urlEntry["threshold"] == null ? 1000 : Convert.ToInt32(urlEntry["threshold"].Value),
-                            Protocol = urlEntry["protocol"] == null ? "icmp" : Convert.ToString(urlEntry["protocol"].Value)
+                            Protocol = urlEntry["protocol"] == null ? ConnectivityEntry.PROTOCOL_ICMP : Convert.ToString(urlEntry["protocol"].Value)
                         };
                         AddUrl(entry);
                     }
@@ -224,7 +223,7 @@ namespace Tallavel.ConnectivityModule.Utilities
                         Id = Convert.ToInt32(payload["id"].Value),
                         Target = Convert.ToString(payload["target"].Value),
                         Threshold = payload["threshold"] == null ? 1000 : Convert.ToInt32(payload["threshold"].Value),
-                        Protocol = payload["protocol"] == null ? "icmp" : Convert.ToString(payload["protocol"].Value)
+                        Protocol = payload["protocol"] == null ? ConnectivityEntry.PROTOCOL_ICMP : Convert.ToString(payload["protocol"].Value)
                     };
 
                     AddUrl(entry);

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using NLog;
 using Quartz;
+using System.Threading.Tasks;
 using Tallavel.Utilities.Api;
 
 namespace Tallavel.Logging
@@ -11,7 +12,7 @@ namespace Tallavel.Logging
 	{
 		private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
-		public void Execute(IJobExecutionContext context)
+		public Task Execute(IJobExecutionContext context)
 		{
 			try
 			{
@@ -25,6 +26,7 @@ namespace Tallavel.Logging
 
 				_logger.Error(ex);
 			}
+			return Task.CompletedTask;
 		}
 	}
 }

@@ -62,7 +62,7 @@ namespace Tallavel.Messaging
                     if (!recreate)
                     {
                         IoUtility.DirectoryCreate(Path.GetDirectoryName(file));
-                        ProcessUtilities.RunProcess("mkfifo", file, processTimeout: System.TimeSpan.FromSeconds(5));
+                        ProcessUtilities.RunProcess("mkfifo", file, wait: System.TimeSpan.FromSeconds(5));
                         recreate = IoUtility.FileExists(file);
                     }
 
@@ -70,7 +70,7 @@ namespace Tallavel.Messaging
                     {
                         // give everyone permissions to write
                         // if this is not the case then the admin run jobs will break
-                        IoUtility.FileSetAccessControl(file, rights: FileSystemRights.FullControl);
+                        IoUtility.FileSetAccessControl(file, access: FileSystemRights.FullControl);
                     }
                     else
                     {

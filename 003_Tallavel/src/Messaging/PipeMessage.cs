@@ -80,7 +80,10 @@ namespace Tallavel.Messaging
                         var process = Process.GetProcessById(SourcePid);
                         var currentProcess = Process.GetCurrentProcess();
 
-                        _isSourceProcessValidated = string.Compare(process.ProcessName, currentProcess.ProcessName, true) == 0;
+                        // Under Mono another process's name is the runtime's (mono-sgen), so the
+                        // program file it runs from is compared too.
+                        _isSourceProcessValidated = string.Compare(process.ProcessName, currentProcess.ProcessName, true) == 0
+                            || string.Compare(process.MainModule.FileName, currentProcess.MainModule.FileName, true) == 0;
                     }
                     catch
                     {

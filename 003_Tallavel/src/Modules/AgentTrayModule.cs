@@ -43,7 +43,7 @@ namespace Tallavel.Modules
         public static GlobalStore ReadGlobalStore()
         {
             // "." is the process working directory, not the module root.
-            return GlobalStore.Load(".");
+            return GlobalStore.Load(".", "config.json");
         }
 
         #endregion

@@ -4,6 +4,7 @@ using Tallavel.Utilities.Api;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Tallavel.Scheduler
 {
@@ -31,7 +32,7 @@ namespace Tallavel.Scheduler
         /// Waits at most one second for the shared lock. If another holder keeps it longer, this
         /// run is skipped and only logged, not retried.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             if (Monitor.TryEnter(Mutex, _maxWait))
             {
@@ -47,6 +48,7 @@ namespace Tallavel.Scheduler
             {
                 _logger.Info("The autoupdate job could not execute since it was already locked");
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -4,6 +4,7 @@ using Tallavel.Utilities.Api;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Tallavel.Scheduler
 {
@@ -38,7 +39,7 @@ namespace Tallavel.Scheduler
             Mutex = new Mutex();
         }
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             // Waits up to two seconds for the lock. On timeout the run is skipped with a warning.
             if (Monitor.TryEnter(Mutex, _maxWait))
@@ -69,6 +70,7 @@ namespace Tallavel.Scheduler
             {
                 _logger.Warn("Skipping scheduled heartbeat since we couldn't get lock the schedules mutex");
             }
+            return Task.CompletedTask;
         }
     }
 }

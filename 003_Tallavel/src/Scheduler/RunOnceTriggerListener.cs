@@ -1,5 +1,7 @@
 using Quartz;
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Tallavel.Scheduler
 {
@@ -20,28 +22,31 @@ namespace Tallavel.Scheduler
             Callback = callback;
         }
 
-        public void TriggerComplete(ITrigger trigger, IJobExecutionContext context, SchedulerInstruction triggerInstructionCode)
+        public Task TriggerComplete(ITrigger trigger, IJobExecutionContext context, SchedulerInstruction triggerInstructionCode, CancellationToken cancellationToken = default)
         {
             // The schedule is removed before the callback runs, so the callback sees the schedule
             // already gone.
             ScheduleManager.RemoveSchedule(Name);
             context.Scheduler.ListenerManager.RemoveTriggerListener(Name);
             Callback?.Invoke(trigger);
+            return Task.CompletedTask;
         }
 
-        public void TriggerFired(ITrigger trigger, IJobExecutionContext context)
+        public Task TriggerFired(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default)
         {
             // pass!
+            return Task.CompletedTask;
         }
 
-        public void TriggerMisfired(ITrigger trigger)
+        public Task TriggerMisfired(ITrigger trigger, CancellationToken cancellationToken = default)
         {
             // pass!
+            return Task.CompletedTask;
         }
 
-        public bool VetoJobExecution(ITrigger trigger, IJobExecutionContext context)
+        public Task<bool> VetoJobExecution(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default)
         {
-            return false;
+            return Task.FromResult(false);
         }
     }
 }

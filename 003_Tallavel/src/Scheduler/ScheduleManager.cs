@@ -254,11 +254,11 @@ namespace Tallavel.Scheduler
 
                     if (isPaused)
                     {
-                        Scheduler.Standby();
+                        Scheduler.Standby().GetAwaiter().GetResult();
                     }
 
-                    Scheduler.Clear();
-                    Scheduler.Shutdown(false);
+                    Scheduler.Clear().GetAwaiter().GetResult();
+                    Scheduler.Shutdown(false).GetAwaiter().GetResult();
 
                     // Shutdown above makes Destroy return early, so Scheduler keeps the old
                     // reference until CreateScheduler replaces it.
@@ -270,7 +270,7 @@ namespace Tallavel.Scheduler
 
                 if (isPaused)
                 {
-                    Scheduler.Start();
+                    Scheduler.Start().GetAwaiter().GetResult();
                 }
             }
         }
@@ -288,8 +288,8 @@ namespace Tallavel.Scheduler
                     return;
                 }
 
-                Scheduler.Clear();
-                Scheduler.Shutdown(false);
+                Scheduler.Clear().GetAwaiter().GetResult();
+                Scheduler.Shutdown(false).GetAwaiter().GetResult();
                 Scheduler = null;
             }
             catch (Exception ex)
@@ -304,7 +304,7 @@ namespace Tallavel.Scheduler
             lock (Mutex)
             {
                 var key = new TriggerKey(name);
-                return Scheduler.CheckExists(key);
+                return Scheduler.CheckExists(key).GetAwaiter().GetResult();
             }
         }
 
@@ -317,7 +317,7 @@ namespace Tallavel.Scheduler
                     throw new ScheduleNotFoundException(name);
                 }
 
-                var trigger = Scheduler.GetTrigger(new TriggerKey(name));
+                var trigger = Scheduler.GetTrigger(new TriggerKey(name)).GetAwaiter().GetResult();
                 return trigger;
             }
         }
@@ -335,7 +335,7 @@ namespace Tallavel.Scheduler
 
                 // Runs the job once now, apart from the trigger's own timing. IsLocked is not
                 // consulted here.
-                Scheduler.TriggerJob(trigger.JobKey);
+                Scheduler.TriggerJob(trigger.JobKey).GetAwaiter().GetResult();
 
                 return trigger;
             }
@@ -360,7 +360,7 @@ namespace Tallavel.Scheduler
             {
                 // Standby stops all firing without touching trigger states or EnabledSchedules;
                 // Resume starts it again.
-                Scheduler.Standby();
+                Scheduler.Standby().GetAwaiter().GetResult();
             }
         }
 
@@ -370,9 +370,9 @@ namespace Tallavel.Scheduler
             {
                 // Pauses triggers directly and leaves EnabledSchedules untouched, so
                 // ResumeAllSchedules can bring back the same set.
-                foreach (var k in Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()))
+                foreach (var k in Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).GetAwaiter().GetResult())
                 {
-                    Scheduler.PauseTrigger(k);
+                    Scheduler.PauseTrigger(k).GetAwaiter().GetResult();
                 }
             }
         }
@@ -386,7 +386,7 @@ namespace Tallavel.Scheduler
                     throw new ScheduleNotFoundException(name);
                 }
 
-                Scheduler.PauseTrigger(new TriggerKey(name));
+                Scheduler.PauseTrigger(new TriggerKey(name)).GetAwaiter().GetResult();
                 // Dropping the name means ResumeAllSchedules will skip this schedule.
                 MarkEnabled(false, name);
             }
@@ -415,7 +415,7 @@ namespace Tallavel.Scheduler
                 }
 
                 // A missing name throws rather than returning false.
-                return Scheduler.UnscheduleJob(new TriggerKey(name));
+                return Scheduler.UnscheduleJob(new TriggerKey(name)).GetAwaiter().GetResult();
             }
         }
 
@@ -442,7 +442,7 @@ namespace Tallavel.Scheduler
             {
                 // Leaves standby after Pause. It neither clears IsLocked nor resumes individually
                 // paused triggers.
-                Scheduler.Start();
+                Scheduler.Start().GetAwaiter().GetResult();
             }
         }
 
@@ -478,7 +478,7 @@ namespace Tallavel.Scheduler
                 }
 
                 var key = new TriggerKey(name);
-                Scheduler.ResumeTrigger(key);
+                Scheduler.ResumeTrigger(key).GetAwaiter().GetResult();
             }
         }
 
@@ -547,8 +547,8 @@ namespace Tallavel.Scheduler
 
 		private static void CreateScheduler()
 		{
-			Scheduler = new StdSchedulerFactory().GetScheduler();
-			Scheduler.Start();
+			Scheduler = new StdSchedulerFactory().GetScheduler().GetAwaiter().GetResult();
+			Scheduler.Start().GetAwaiter().GetResult();
 		}
 
 		private static ITrigger HandleBaseSchedule(string name, TriggerBuilder builder, bool startNow, TimeSpan startDelay, ref bool enabled)
@@ -593,7 +593,7 @@ namespace Tallavel.Scheduler
 			var trigger = skipStartCheck ? builder.Build() : HandleBaseSchedule(name, builder, startNow, startDelay, ref enabled);
 			// Uses enabled after HandleBaseSchedule may have cleared it.
 			var lockDown = !enabled || IsLocked;
-			Scheduler.ScheduleJob(job, trigger);
+			Scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 
 			if (lockDown)
 			{
@@ -614,7 +614,7 @@ namespace Tallavel.Scheduler
             var trigger = HandleBaseSchedule(name, builder, startNow, startDelay, ref enabled);
            
             // Replaces the trigger under the same key and keeps its job.
-            Scheduler.RescheduleJob(new TriggerKey(name), trigger);
+            Scheduler.RescheduleJob(new TriggerKey(name), trigger).GetAwaiter().GetResult();
 
             if (!enabled || IsLocked)
 			{

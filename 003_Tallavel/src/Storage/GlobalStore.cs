@@ -371,7 +371,7 @@ namespace Tallavel.Storage
                             _usingRegistry = true;
                         }
 
-                        if (string.IsNullOrEmpty(guid) == false)
+                        if (string.IsNullOrEmpty(guid) == false && Guid.Parse(guid) != Guid.Empty)
                         {
                             _internalGuid = Guid.Parse(guid);
                             // don't need to set _usingRegistry = true here as we would already be using the registry as long as the key is there
@@ -572,6 +572,7 @@ namespace Tallavel.Storage
 
             if (_usingRegistry)
             {
+                WriteRegistryValues();
                 Key = null;
                 _internalGuid = Guid.Empty;
             }
@@ -611,7 +612,7 @@ namespace Tallavel.Storage
         {
             base.OnStoreFileChanged();
             
-            Instance = (GlobalStore)Load(StorePath, typeof(GlobalStore));
+            Instance = Load(Path.GetDirectoryName(StorePath), Path.GetFileName(StorePath), register: false);
         }
     }
 }

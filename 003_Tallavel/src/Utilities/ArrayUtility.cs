@@ -81,7 +81,7 @@ namespace Tallavel.Utilities
 		/// <summary>
 		/// Create a new Array from existing arrays
 		/// </summary>
-		public static T[] Join<T>(T[] array1, params T[] array2)
+		public static T[] Join<T>(this T[] array1, params T[] array2)
 		{
 			if (array2 == null || array2.Length == 0)
 			{

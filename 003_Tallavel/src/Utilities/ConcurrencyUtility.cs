@@ -331,7 +331,7 @@ namespace Tallavel.Utilities
 				}
 
 				Thread.Sleep(SleepDuration);
-			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, defaultIsInfinite: true));
+			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, treatDefaultAsInfinite: true));
 
 			_logger.Trace($"returning {"{0}"}", result);
 			return result;
@@ -399,7 +399,7 @@ namespace Tallavel.Utilities
 				}
 
 				Thread.Sleep(SleepDuration);
-			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, defaultIsInfinite: false));
+			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, treatDefaultAsInfinite: false));
 
 			return result;
 		}
@@ -464,7 +464,7 @@ namespace Tallavel.Utilities
 					}
 				}
 				fs = null;
-			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, defaultIsInfinite: false));
+			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, treatDefaultAsInfinite: false));
 			return default;
 		}
 
@@ -528,7 +528,7 @@ namespace Tallavel.Utilities
 					}
 				}
 				break;
-			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, defaultIsInfinite: false));
+			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, treatDefaultAsInfinite: false));
 		}
 
 		private static string FileLockPath(string fileFullName, out object syncLock)

@@ -10,7 +10,7 @@ namespace Tallavel.Utilities
 {
 	public static class ParseUtilities
 	{
-		public static DateTime? SafeParseDateTime(object input, DateTime? defaultValue = null, string[] format = null)
+		public static DateTime? SafeParseDateTime(this object input, DateTime? defaultValue = null, string[] format = null)
 		{
 			if (input == null)
 			{

@@ -4,7 +4,7 @@ namespace Tallavel.Utilities
 {
     public static class PhysicalAddressUtility
     {
-        public static string ToStringWithColons(PhysicalAddress address)
+        public static string ToStringWithColons(this PhysicalAddress address)
         {
             if (address == null) return null;
             string mac = address.ToString();

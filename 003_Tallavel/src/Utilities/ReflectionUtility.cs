@@ -53,7 +53,7 @@ namespace Tallavel.Utilities
         /// <summary>
         /// Returns a value indicating whether the derived type can be assigned to the base type.
         /// </summary>
-        public static bool IsImplementationOf(Type testBaseType, Type testDerivedType)
+        public static bool IsImplementationOf(this Type testBaseType, Type testDerivedType)
         {
             if (testBaseType == null)
             {
@@ -87,7 +87,7 @@ namespace Tallavel.Utilities
         /// <summary>
         /// Returns a value indicating whether the derived type can be assigned to the base type.
         /// </summary>
-        public static bool IsImplementationOf<TEstBaseType>(Type testDerivedType)
+        public static bool IsImplementationOf<TEstBaseType>(this Type testDerivedType)
         {
             return IsImplementationOf(typeof(TEstBaseType), testDerivedType);
         }
@@ -95,7 +95,7 @@ namespace Tallavel.Utilities
         /// <summary>
         /// Returns a value indicating whether the type is or implements a list interface.
         /// </summary>
-        public static bool IsListType(Type testDerivedType, bool onlyGenericTypeDefinitions = false)
+        public static bool IsListType(this Type testDerivedType, bool onlyGenericTypeDefinitions = false)
         {
             if (!onlyGenericTypeDefinitions && testDerivedType == typeof(IList))
             {
@@ -113,7 +113,7 @@ namespace Tallavel.Utilities
         /// <summary>
         /// Returns a value indicating whether the type is or implements a dictionary interface.
         /// </summary>
-        public static bool IsDictionaryType(Type testDerivedType, bool onlyGenericTypeDefinitions = false)
+        public static bool IsDictionaryType(this Type testDerivedType, bool onlyGenericTypeDefinitions = false)
         {
             if (!onlyGenericTypeDefinitions && testDerivedType == typeof(IDictionary))
             {

@@ -38,7 +38,7 @@ namespace Tallavel.Utilities
 
 
         #region Non-Converting Methods
-        public static bool IsNull(object value)
+        public static bool IsNull(this object value)
         {
             return (value == null || value == DBNull.Value);
         }
@@ -60,7 +60,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static bool? NullableBool(object value, bool? defaultValue = default(bool?))
+        public static bool? NullableBool(this object value, bool? defaultValue = default(bool?))
         {
             if(IsNull(value)) return defaultValue;
             if(value is string)
@@ -253,7 +253,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static ushort? NullableUShort(object value, ushort? defaultValue = default(ushort?))
+        public static ushort? NullableUShort(this object value, ushort? defaultValue = default(ushort?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -287,7 +287,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static int? NullableInteger(object value, int? defaultValue = default(int?))
+        public static int? NullableInteger(this object value, int? defaultValue = default(int?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -321,7 +321,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static uint? NullableUInteger(object value, uint? defaultValue = default(uint?))
+        public static uint? NullableUInteger(this object value, uint? defaultValue = default(uint?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -355,7 +355,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static long? NullableLong(object value, long? defaultValue = default(long?))
+        public static long? NullableLong(this object value, long? defaultValue = default(long?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -389,7 +389,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static ulong? NullableULong(object value, ulong? defaultValue = default(ulong?))
+        public static ulong? NullableULong(this object value, ulong? defaultValue = default(ulong?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -472,7 +472,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static double? NullableDouble(object value, double? defaultValue = default(double?))
+        public static double? NullableDouble(this object value, double? defaultValue = default(double?))
         {
             if(IsNull(value)) return defaultValue;
             try
@@ -496,7 +496,7 @@ namespace Tallavel.Utilities
             return (valueOr.HasValue) ? valueOr.Value : defaultValue;
         }
 
-        public static Guid? NullableGuid(object value, Guid? defaultValue = default(Guid?))
+        public static Guid? NullableGuid(this object value, Guid? defaultValue = default(Guid?))
         {
             if(IsNull(value)) return defaultValue;
             if(value is System.Guid)
@@ -524,7 +524,7 @@ namespace Tallavel.Utilities
 
 
         #region Convert To IPAddress
-        public static IPAddress IpAddress(object value, IPAddress defaultValue = null)
+        public static IPAddress IpAddress(this object value, IPAddress defaultValue = null)
         {
             return (SafeValue.NullableIpAddress(value) ?? defaultValue);
         }
@@ -554,7 +554,7 @@ namespace Tallavel.Utilities
 
 
         #region Convert To PhysicalAddress
-        public static PhysicalAddress PhysicalAddress(object value, PhysicalAddress defaultValue = null)
+        public static PhysicalAddress PhysicalAddress(this object value, PhysicalAddress defaultValue = null)
         {
             return (SafeValue.NullablePhysicalAddress(value) ?? defaultValue);
         }

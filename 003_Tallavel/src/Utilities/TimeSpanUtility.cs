@@ -275,7 +275,7 @@ namespace Tallavel.Utilities
             return time;
         }
 
-        public static int TimeoutFromTimespan(TimeSpan time, TimeSpanIntervals interval = TimeSpanIntervals.Milliseconds, bool treatDefaultAsInfinite = false)
+        public static int TimeoutFromTimespan(this TimeSpan time, TimeSpanIntervals interval = TimeSpanIntervals.Milliseconds, bool treatDefaultAsInfinite = false)
         {
             if (treatDefaultAsInfinite)
             {
@@ -460,7 +460,7 @@ namespace Tallavel.Utilities
             return Multiply(value.Value, multiplier);
         }
 
-        public static TimeSpan Multiply(TimeSpan value, int multiplier)
+        public static TimeSpan Multiply(this TimeSpan value, int multiplier)
         {
             if (value == Timeout.InfiniteTimeSpan)
             {

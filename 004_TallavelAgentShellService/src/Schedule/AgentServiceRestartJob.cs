@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Quartz;
 using System.ServiceProcess;
 using System;
+using System.Threading.Tasks;
 using NLog;
 using System.Runtime.Remoting.Contexts;
 
@@ -14,7 +15,7 @@ namespace Tallavel.AgentShellService.Schedule
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private const int TIMEOUT_MILLISECONDS = 60000;
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             ServiceController serviceController = new ServiceController("Tallavel Agent Shell Service");
             if (serviceController.Status.Equals(ServiceControllerStatus.Running))
@@ -42,6 +43,7 @@ namespace Tallavel.AgentShellService.Schedule
                     _logger.Error("Unable to restart Agent Shell service!");
                 }
             }
+            return Task.CompletedTask;
         }
     }
 }

@@ -33,6 +33,15 @@ namespace Tallavel.InventoryModule.Utilities
 		[Description("software_licenses")]
 		SoftwareLicenses = 1 << 7,
 
+		[Description("hardware")]
+		Hardware = 1 << 8,
+
+		[Description("operating_system")]
+		OperatingSystem = 1 << 9,
+
+		[Description("network_users")]
+		NetworkUsers = 1 << 10,
+
 		[Description("all")]
 		All = ~0
 	}

@@ -2,6 +2,7 @@ namespace Tallavel.InventoryModule.Utilities
 {
     using Tallavel.InventoryModule.Exceptions;
     using Tallavel.InventoryModule.Storage.Snapshots;
+    using Tallavel.InventoryModule.Utilities.Manipulations;
     using Tallavel.InventoryModule.Utilities.ScannerTypes;
     using Tallavel.Utilities;
     using Tallavel.Utilities.Api;
@@ -162,7 +163,7 @@ namespace Tallavel.InventoryModule.Utilities
                 {
                     if ((scanScope & InventoryCategory.Services) == InventoryCategory.Services)
                     {
-                        WinScanner.ScrubServices(snap);
+                        ServiceScrubber.ScrubServices(snap);
                     }
                 }
                 catch (Exception ex)

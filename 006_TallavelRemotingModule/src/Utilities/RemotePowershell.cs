@@ -45,7 +45,7 @@ namespace Tallavel.RemotingModule.Utilities {
                 return PsRunspace;
             }
             
-            var ping = RemoteSystem.ValidateAndTranslateTarget(Host);
+            var ping = new PingRunner().Send(Host, 0, 1000);
             if (ping == null) {
                 _logger.Info(@"The remote host {0} is not currently responding to pings", Host);
             } else {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Tallavel.Messaging;
 using Tallavel.InventoryModule.Utilities;
+using Tallavel.InventoryModule.Utilities.ScannerTypes;
 using Tallavel.Utilities.Api;
 using Tallavel.Utilities.JSON;
 using Tallavel.CloudInventoryModule.Storage;
@@ -20,6 +22,10 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
         public static CloudInventoryConverter Cic;
         public static Scanner InventoryScanner;
         public static CloudInventoryStore Store;
+        // A cancel stops one scan: the one running then, or one starting just after it (a commanded
+        // scan starts on another thread, so a cancel in the same heartbeat can come first).
+        private static readonly TimeSpan _cancelLead = TimeSpan.FromSeconds(5);
+        private static long _cancelledAtTicks;
 
         public static IList<JsonApiEntry> RunCloudInventoryScanDiff()
         {
@@ -35,9 +41,15 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
 
             try
             {
-                var scan = InventoryScanner.StartInventoryScan(SCAN_SCOPE);
+                var started = DateTime.UtcNow;
+                var scan = IsCancelled(started) ? null : InventoryScanner.StartInventoryScan(SCAN_SCOPE);
+                if (scan == null || IsCancelled(started))
+                {
+                    _logger.Info("The inventory diff scan was cancelled");
+                    return null;
+                }
                 _logger.Info("Finished an inventory diff scan!");
-                var lastScan  = Store.LastScan.ToDictionary();
+                var lastScan  = TallavelJsonConverter.ToDictionary(Store.LastScan);
                 var diff = scan.GetDiffSince(lastScan);
                 _logger.Debug("Diff created");
                 Cic = new CloudInventoryConverter(CloudInventoryDiffSerializer.Instance);
@@ -76,7 +88,13 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
                     Store = CloudInventoryStore.Instance;
                 }
 
-                var scan = InventoryScanner.StartInventoryScan(SCAN_SCOPE);
+                var started = DateTime.UtcNow;
+                var scan = IsCancelled(started) ? null : InventoryScanner.StartInventoryScan(SCAN_SCOPE);
+                if (scan == null || IsCancelled(started))
+                {
+                    _logger.Info("The inventory scan was cancelled");
+                    return null;
+                }
 
                 _logger.Info("Finished an inventory scan!");
 
@@ -113,6 +131,23 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
             Store.HasSentData = true;
             Store.LastScan = JsonConvert.SerializeObject(s.ScanData);
             Store.Save();
+        }
+
+        /// <summary>
+        /// Stops the scan that is running (its scanner script) and keeps its result from being sent.
+        /// </summary>
+        public static void CancelCloudInventoryScan()
+        {
+            Interlocked.Exchange(ref _cancelledAtTicks, DateTime.UtcNow.Ticks);
+            if (!WinScanner.CancelScan())
+            {
+                _logger.Info("No inventory scanner script is running to stop");
+            }
+        }
+
+        private static bool IsCancelled(DateTime started)
+        {
+            return Interlocked.Exchange(ref _cancelledAtTicks, 0) > (started - _cancelLead).Ticks;
         }
 
         public static void RunCloudInventoryScan(PipeMessage obj)

@@ -33,7 +33,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
                     {
                         try
                         {
-                            File.WriteAllText(consoleParameters.Output, scan.ToJson());
+                            File.WriteAllText(consoleParameters.Output, TallavelJsonConverter.ToJson(scan));
                             message.Output = "Successfully wrote results to " + consoleParameters.Output + "\n" + "Scan ran in " + (DateTime.Now - start).TotalMilliseconds + "ms\n";
                         }
                         catch (Exception e)
@@ -43,7 +43,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
                     }
                     else
                     {
-                        message.Output = scan.ToJson() + "\n" + "Scan ran in " + (DateTime.Now - start).TotalMilliseconds + "ms\n";
+                        message.Output = TallavelJsonConverter.ToJson(scan) + "\n" + "Scan ran in " + (DateTime.Now - start).TotalMilliseconds + "ms\n";
                     }
                     
                 }

@@ -10,7 +10,6 @@ using OperatingSystem = Tallavel.InventoryModule.Storage.Models.OperatingSystem;
 using Tallavel.Utilities.JSON;
 using Tallavel.InventoryModule.Utilities.DataScrubber;
 using Tallavel.Utilities;
-using Tallavel.Utilities.WindowsAgent;
 using Tallavel.Storage;
 
 namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation

@@ -10,8 +10,6 @@ using System.Reflection;
 
 using Tallavel.Logging;
 using Tallavel.Modules;
-using Tallavel.Net;
-using Tallavel.Properties;
 using Tallavel.Storage;
 using Tallavel.Utilities.JSON;
 

@@ -12,6 +12,10 @@ namespace Tallavel.Utilities.Api
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private bool _isRunning;
 
+        // Set while this thread sends a report, so a failure in sending it is not reported again.
+        [ThreadStatic]
+        private static bool _isSending;
+
         const string TELEMETRY_URL = "api/agent/agent_errors";
 
         public static TelemetryApi Instance { get; private set; }
@@ -50,10 +54,11 @@ namespace Tallavel.Utilities.Api
 
         public bool SendException(string message, string stackTrace, string exceptionType)
         {
-            if (!_isRunning) { return false; }
+            if (!_isRunning || _isSending) { return false; }
 
             try
             {
+                _isSending = true;
                 _logger.Info("Sending up error: {0}", message);
                 var errorEntry = new JsonApiEntry("agent_error", "agent");
                 errorEntry.SetAttribute("exception_name", message ?? "No error message");
@@ -78,6 +83,10 @@ namespace Tallavel.Utilities.Api
             catch (Exception exception)
             {
                 _logger.Warn(exception, "Could not send error report to the server: ");
+            }
+            finally
+            {
+                _isSending = false;
             }
 
             return false;

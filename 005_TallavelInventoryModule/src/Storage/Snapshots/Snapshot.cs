@@ -105,7 +105,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 			}
 		}
 
-		[SnapshotElement("Stat")]
+		[SnapshotElement("Stats")]
 		public StatList Stats
 		{
 			get
@@ -445,7 +445,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 			}
 		}
 
-		[SnapshotElement("Events")]
+		[SnapshotElement("WindowsEvents")]
 		public EventList Events
 		{
 			get
@@ -772,7 +772,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					CompareState type;
 					if (!propertyInfo.GetValue(this).Equals(propertyInfo.GetValue(old)))
 					{
-						type = CompareState.NotEqual;
+						type = CompareState.Updated;
 					}
 					else
 					{
@@ -793,7 +793,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					CompareState type2;
 					if (!methodInfo.Invoke(this, null).Equals(methodInfo.Invoke(old, null)))
 					{
-						type2 = CompareState.NotEqual;
+						type2 = CompareState.Updated;
 					}
 					else
 					{

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
-using Quartz.Util;
 using Tallavel.InventoryModule.Utilities;
 using Tallavel.Utilities;
 
@@ -91,7 +90,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
             if (GetType() != o.GetType())
                 throw new InvalidOperationException("Cannot copy from type " + o.GetType().Name + " to type " + GetType().Name);
 
-            DataModel = o.DataModel.DeepClone();
+            DataModel = DictionaryUtility.Clone(o.DataModel);
             HasData = o.HasData;
             BasePath = o.BasePath;
         }
@@ -396,6 +395,11 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
             }
 
             return list ?? new List<T>();
+        }
+
+        private static T Convert<T>(object value, string[] extensions)
+        {
+            return SafeValue.Generic<T>(value);
         }
 
         protected DateTime? GetSnapshotDateTimeValue(string[] format, params string[] extensions)

@@ -587,7 +587,12 @@ namespace Tallavel.InventoryModule.Utilities.DataScrubber
                     }
                 }
 
-                serializedData.Add(this.Serializer.SerializeOperatingSystem(snap.OperatingSystem, action));
+                if (snap.OperatingSystem.HasData)
+                {
+                    // A diff's partial snapshot names the operating system only when its caption changed.
+                    snap.OperatingSystem.Caption ??= this.FullScanData.OperatingSystem.Caption;
+                    serializedData.Add(this.Serializer.SerializeOperatingSystem(snap.OperatingSystem, action));
+                }
                 return serializedData;
             }
             catch (Exception ex)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Tallavel.InventoryModule.Storage.Snapshots;
-using Tallavel.InventoryModule.Utilities.DataScrubber.Converters;
 using Tallavel.Utilities.JSON;
 
 namespace Tallavel.InventoryModule.Utilities.DataScrubber

@@ -4,6 +4,7 @@ configuration requests and takes the data they post. Python's standard library o
 
     python3 stubs/agent_server.py --state state.json [--port 8443] [--log requests.log]
                                   [--cert stubs/agent_server_cert.pem] [--key stubs/agent_server_key.pem] [--stop-on-eof]
+                                  [--files DIR]
 
 The state file (JSON) is read on every request, so a tester can edit it while the server runs:
     site_key        the site key that registration accepts
@@ -104,7 +105,24 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(out)
 
-    do_GET = do_PUT = do_PATCH = do_DELETE = do_POST
+    def do_GET(self):
+        """Serves a file of the --files folder (an offered agent download); anything else as do_POST."""
+        name = os.path.basename(self.path.split("?")[0])
+        path = os.path.join(self.server.files_dir, name) if self.server.files_dir and name else None
+        if not path or not os.path.isfile(path):
+            return self.do_POST()
+        with open(path, "rb") as f:
+            out = f.read()
+        with LOCK, open(self.server.log_path, "a", encoding="utf-8") as log:
+            log.write(json.dumps({"time": time.time(), "method": "GET", "path": self.path,
+                                  "headers": dict(self.headers), "body": "", "status": 200}) + "\n")
+        self.send_response(200)
+        self.send_header("Content-Type", "application/octet-stream")
+        self.send_header("Content-Length", str(len(out)))
+        self.end_headers()
+        self.wfile.write(out)
+
+    do_PUT = do_PATCH = do_DELETE = do_POST
 
     def log_message(self, format, *args):
         pass
@@ -118,6 +136,7 @@ def main():
     parser.add_argument("--log", help="request log (default: <state>.log)")
     parser.add_argument("--cert", default=os.path.join(here, "agent_server_cert.pem"))
     parser.add_argument("--key", default=os.path.join(here, "agent_server_key.pem"))
+    parser.add_argument("--files", help="folder whose files GET requests download (offered agent versions)")
     parser.add_argument("--stop-on-eof", action="store_true", help="stop when standard input closes (tests)")
     args = parser.parse_args()
     if args.stop_on_eof:
@@ -126,6 +145,7 @@ def main():
     server = ThreadingHTTPServer(("localhost", args.port), Handler)
     server.state_path = os.path.abspath(args.state)
     server.log_path = os.path.abspath(args.log or args.state + ".log")
+    server.files_dir = os.path.abspath(args.files) if args.files else None
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(args.cert, args.key)
     server.socket = context.wrap_socket(server.socket, server_side=True)

@@ -10,4 +10,7 @@ if [ ! -f "$cert" ] || [ ! -f "$key" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost" \
         -addext "subjectAltName=DNS:localhost" -keyout "$key" -out "$cert" 2>/dev/null
 fi
+# Run twice: when an older localhost certificate is replaced, Mono's BTLS store files both under the
+# same subject hash and the first run removes the new file with the old one; the second adds it back.
+cert-sync --quiet --user "$cert"
 cert-sync --quiet --user "$cert"

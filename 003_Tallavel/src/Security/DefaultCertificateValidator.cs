@@ -84,9 +84,9 @@ namespace Tallavel.Security
                 return null;
             }
 
-            // The table's WIN_CERTIFICATE header takes 8 bytes.
+            // The table's first entry (WIN_CERTIFICATE): its length, 4 more bytes of header, the PKCS#7 message.
             var signature = new SignedCms();
-            signature.Decode(file.Skip(table + 8).Take(tableSize - 8).ToArray());
+            signature.Decode(file.Skip(table + 8).Take(BitConverter.ToInt32(file, table) - 8).ToArray());
             signature.CheckSignature(true);
 
             // The signed hash covers the whole file except the checksum, the certificate table entry and the table.

@@ -23,7 +23,6 @@ namespace Tallavel.Storage
 
         private bool _isSingletonInstance;
         private FileSystemWatcher _watcher;
-        private Timer _changeTimer;
 
         // The file's text as this store last read or wrote it; anything else in the file is someone else's rewrite.
         private string _knownContent;
@@ -240,10 +239,10 @@ namespace Tallavel.Storage
 
             try
             {
-                _changeTimer = new Timer(_ => CheckStoreFile(), null, Timeout.Infinite, Timeout.Infinite);
+                var changeTimer = new Timer(_ => CheckStoreFile(), null, Timeout.Infinite, Timeout.Infinite);
                 _watcher = new FileSystemWatcher(Path.GetDirectoryName(StorePath), Path.GetFileName(StorePath));
                 // Writes come in bursts: look at the file once they have settled.
-                FileSystemEventHandler changed = (sender, e) => _changeTimer?.Change(300, Timeout.Infinite);
+                FileSystemEventHandler changed = (sender, e) => changeTimer.Change(300, Timeout.Infinite);
                 _watcher.Changed += changed;
                 _watcher.Created += changed;
                 _watcher.Renamed += (sender, e) => changed(sender, e);
@@ -258,16 +257,20 @@ namespace Tallavel.Storage
 
         private void StopWatching()
         {
+            // The timer is left to run out: a change seen now finds the store no longer the singleton.
             _watcher?.Dispose();
             _watcher = null;
-            _changeTimer?.Dispose();
-            _changeTimer = null;
         }
 
         private void CheckStoreFile()
         {
             try
             {
+                if (!IsSingletonInstance)
+                {
+                    return;
+                }
+
                 lock (StoreMutex)
                 {
                     var content = File.ReadAllText(StorePath);

@@ -187,7 +187,7 @@ namespace Tallavel.Utilities.Api
                         _heartbeatPayloads.RemoveAll(payloads.Contains);
                     }
 
-                    var json = JObject.Parse(ReadBody(response));
+                    var json = JObject.Parse(response.Content.ReadAsStringSync());
                     if (json.SelectToken("data.version") == null)
                     {
                         throw new FormatException("The heartbeat answer carries no version");
@@ -230,7 +230,7 @@ namespace Tallavel.Utilities.Api
                     return false;
                 }
 
-                store.Guid = Guid.Parse((string)JObject.Parse(ReadBody(response)).SelectToken("data.id"));
+                store.Guid = Guid.Parse((string)JObject.Parse(response.Content.ReadAsStringSync()).SelectToken("data.id"));
                 registered = store.HasGuid;
                 if (registered)
                 {
@@ -290,7 +290,7 @@ namespace Tallavel.Utilities.Api
                     throw new EndpointUnreachableException("The server refused the configuration request: {0}", (int)response.StatusCode);
                 }
 
-                ApiTypeManager.Default.UpdateConfigurations(JObject.Parse(ReadBody(response)));
+                ApiTypeManager.Default.UpdateConfigurations(JObject.Parse(response.Content.ReadAsStringSync()));
                 GlobalStore.Instance.ConfigurationVersion = version;
                 GlobalStore.Instance.Save();
             }
@@ -339,11 +339,6 @@ namespace Tallavel.Utilities.Api
             {
                 throw new EndpointUnreachableException("Could not reach {0}: {1}", uri, ex.Message);
             }
-        }
-
-        private static string ReadBody(HttpResponseMessage response)
-        {
-            return response.Content.ReadAsStringAsync().Result;
         }
 
         #endregion

@@ -24,7 +24,6 @@ namespace Tallavel.AgentShell
     {
         #region Constants
 
-        public const string HEARTBEAT_SCHEDULE = "heartbeat";
         public const string AUTO_UPDATE_SCHEDULE = "auto_update";
         public const string LOG_CLEANUP_SCHEDULE = "log_cleanup";
 
@@ -112,7 +111,7 @@ namespace Tallavel.AgentShell
             GlobalStore.Instance.ScrubModuleLists();
             ModuleManager.Instance.LoadModules();
 
-            ScheduleManager.AddSchedule(typeof(HeartbeatJob), HEARTBEAT_SCHEDULE, GlobalStore.Instance.HeartbeatIntervalTimeSpan);
+            ScheduleManager.AddSchedule(typeof(HeartbeatJob), AgentApi.HEARTBEAT_SCHEDULE_NAME, GlobalStore.Instance.HeartbeatIntervalTimeSpan);
             ScheduleManager.AddSchedule(typeof(AutoUpdateJob), AUTO_UPDATE_SCHEDULE, _autoUpdateInterval, startNow: false);
             ScheduleManager.AddSchedule(typeof(LogCleanupJob), LOG_CLEANUP_SCHEDULE, _logCleanupInterval);
 

@@ -40,15 +40,15 @@ namespace Tallavel.AgentShell
         }
 
         /// <summary>
-        /// Runs the action registered for the message's command. Returns false when none is.
+        /// Runs the action registered for the message's command; an unknown command is logged.
         /// </summary>
-        public bool RunAction(PipeMessage message)
+        public void RunAction(PipeMessage message)
         {
             Action<PipeMessage> action;
             if (message?.Command == null || !_actions.TryGetValue(message.Command, out action))
             {
                 _logger.Warn("Unknown pipe command {0}", message?.Command);
-                return false;
+                return;
             }
 
             try
@@ -60,7 +60,6 @@ namespace Tallavel.AgentShell
                 TelemetryApi.Instance.SendException(ex);
                 _logger.Error(ex, "The pipe action {0} failed", message.Command);
             }
-            return true;
         }
 
         #endregion

@@ -60,15 +60,13 @@ namespace Tallavel.Messaging
             }
 
             MessengerEndpoint endpoint;
-            string known;
             lock (_endpoints)
             {
                 _endpoints.TryGetValue(args[0], out endpoint);
-                known = string.Join(", ", _endpoints.Keys.OrderBy(k => k));
             }
             if (endpoint == null)
             {
-                return $"Unknown command '{args[0]}'. Commands: {known}\n";
+                return $"Unknown command '{args[0]}'. {GetUsage(null)}";
             }
 
             var message = new Message();

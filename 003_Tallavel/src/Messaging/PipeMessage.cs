@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using Tallavel.Utilities;
 
@@ -80,10 +82,12 @@ namespace Tallavel.Messaging
                         var process = Process.GetProcessById(SourcePid);
                         var currentProcess = Process.GetCurrentProcess();
 
-                        // Under Mono another process's name is the runtime's (mono-sgen), so the
-                        // program file it runs from is compared too.
+                        // Under Mono another process's name is the runtime's (mono-sgen): its command
+                        // line names the program it runs.
+                        var commandLine = $"/proc/{SourcePid}/cmdline";
                         _isSourceProcessValidated = string.Compare(process.ProcessName, currentProcess.ProcessName, true) == 0
-                            || string.Compare(process.MainModule.FileName, currentProcess.MainModule.FileName, true) == 0;
+                            || (File.Exists(commandLine) && File.ReadAllText(commandLine).Split('\0')
+                                .Any(arg => string.Compare(Path.GetFileNameWithoutExtension(arg), currentProcess.ProcessName, true) == 0));
                     }
                     catch
                     {

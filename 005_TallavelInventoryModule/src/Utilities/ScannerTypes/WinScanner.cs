@@ -36,7 +36,7 @@ namespace Tallavel.InventoryModule.Utilities.ScannerTypes
         /// </summary>
         public override IDictionary<string, object> Run(string script, IDictionary<string, object> arguments)
         {
-            string scriptPath = Path.Combine(Path.GetDirectoryName(IoUtility.AssemblyGetFileFullName(typeof(WinScanner))), script);
+            string scriptPath = Path.Combine(IoUtility.AssemblyGetParentDirectoryFullName(typeof(WinScanner)), script);
             string argumentText = string.Join(" ", arguments.Select(a => "-" + a.Key + " \"" + a.Value + "\""));
             ProcessStartInfo startInfo = scriptPath.EndsWith(".ps1", StringComparison.OrdinalIgnoreCase)
                 ? new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + scriptPath + "\" " + argumentText)

@@ -162,7 +162,8 @@ namespace Tallavel.Tests
                 config["EnabledModules"] = new JArray(MODULES.Concat(new[] { "unsigned" }));
                 File.WriteAllText(Path.Combine(AgentDir, "config.json"), config.ToString());
 
-                AgentProcess = Process.Start(new ProcessStartInfo("mono", "AgentShell.exe") { WorkingDirectory = AgentDir, UseShellExecute = false });
+                // Its console input stays open, as on a terminal: exit must still end the process.
+                AgentProcess = Process.Start(new ProcessStartInfo("mono", "AgentShell.exe") { WorkingDirectory = AgentDir, UseShellExecute = false, RedirectStandardInput = true });
                 if (!LogShows("StartModules", 60))
                 {
                     var log = Log();

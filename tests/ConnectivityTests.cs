@@ -11,6 +11,7 @@ using Tallavel.ConnectivityModule.Storage;
 using Tallavel.ConnectivityModule.Utilities;
 using Tallavel.Messaging;
 using Tallavel.Modules;
+using Tallavel.Scheduler;
 using Tallavel.Storage;
 using Tallavel.Utilities;
 using Tallavel.Utilities.Api;
@@ -178,6 +179,10 @@ namespace Tallavel.Tests
                 Assert.Equal("Removed http://localhost:9/new\n", run("remove -u http://localhost:9/new"));
                 Assert.DoesNotContain("http://localhost:9/new", run("list"));
                 Assert.Equal("Successfully cleared the results\n", run("clear"));
+                Assert.Equal("Successfully stopped the connectivity schedule\n", run("stop"));
+                Assert.False(ScheduleManager.ScheduleTriggerExists(ConnectivityDriver.SCHEDULE_JOB_NAME));
+                Assert.Equal("Successfully started the connectivity schedule\n", run("start"));
+                Assert.True(ScheduleManager.IsScheduleEnabled(ConnectivityDriver.SCHEDULE_JOB_NAME));
 
                 // A sweep before any configuration has arrived answers with no results.
                 Store.ConfigVersion = -1;

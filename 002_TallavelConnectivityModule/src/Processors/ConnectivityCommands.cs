@@ -4,9 +4,11 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
 using NLog;
+using Tallavel.ConnectivityModule.Schedules;
 using Tallavel.ConnectivityModule.Storage;
 using Tallavel.ConnectivityModule.Utilities;
 using Tallavel.Messaging;
+using Tallavel.Scheduler;
 using Exception = System.Exception;
 
 namespace Tallavel.ConnectivityModule.Processors
@@ -160,10 +162,26 @@ namespace Tallavel.ConnectivityModule.Processors
 
         private void ProcessStartCommand(Message message, CommandOptions opts)
         {
+            if (ScheduleManager.ScheduleTriggerExists(ConnectivityDriver.SCHEDULE_JOB_NAME) == false)
+            {
+                ScheduleManager.AddSchedule(typeof(ConnectivityJob), ConnectivityDriver.SCHEDULE_JOB_NAME, Store.FrequencyTimeSpan, true, true);
+            }
+            else
+            {
+                ScheduleManager.UpdateSchedule(ConnectivityDriver.SCHEDULE_JOB_NAME, Store.FrequencyTimeSpan, true, new TimeSpan());
+            }
+
+            ScheduleManager.ResumeScheduleTrigger(ConnectivityDriver.SCHEDULE_JOB_NAME);
+            message.Output = "Successfully started the connectivity schedule\n";
         }
 
         private void ProcessStopCommand(Message message, CommandOptions opts)
         {
+            if (ScheduleManager.ScheduleTriggerExists(ConnectivityDriver.SCHEDULE_JOB_NAME))
+            {
+                ScheduleManager.RemoveSchedule(ConnectivityDriver.SCHEDULE_JOB_NAME);
+            }
+            message.Output = "Successfully stopped the connectivity schedule\n";
         }
 
         private void ProcessSweepCommand(Message message, CommandOptions opts)

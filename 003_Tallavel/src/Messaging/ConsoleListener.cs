@@ -62,8 +62,13 @@ namespace Tallavel.Messaging
                 }
                 catch (Exception ex)
                 {
-                    TelemetryApi.Instance.SendException(ex);
-                    _logger.Error(ex, "The console listener stopped");
+                    // A reader that was stopped, or is aborted as the process ends, reports nothing:
+                    // a post made while the runtime shuts down never returns and holds the process.
+                    if (_isListening && !(ex is ThreadAbortException))
+                    {
+                        TelemetryApi.Instance.SendException(ex);
+                        _logger.Error(ex, "The console listener stopped");
+                    }
                 }
             }) { IsBackground = true, Name = "ConsoleListener" };
             _reader.Start();

@@ -118,7 +118,9 @@ namespace Tallavel.Messaging
                     {
                         lock (_sync)
                         {
-                            if (!_isListening)
+                            // A listener that was disposed, or is aborted as the process ends, reports nothing:
+                            // a post made while the runtime shuts down never returns and holds the process.
+                            if (!_isListening || ex is ThreadAbortException)
                             {
                                 return;
                             }
@@ -135,8 +137,11 @@ namespace Tallavel.Messaging
             }
             catch (Exception ex)
             {
-                TelemetryApi.Instance.SendException(ex);
-                _logger.Error(ex, "Stopped listening on the pipe {0}", PipeName);
+                if (_isListening && !(ex is ThreadAbortException))
+                {
+                    TelemetryApi.Instance.SendException(ex);
+                    _logger.Error(ex, "Stopped listening on the pipe {0}", PipeName);
+                }
             }
         }
 

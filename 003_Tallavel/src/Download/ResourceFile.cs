@@ -101,7 +101,8 @@ namespace Tallavel.Download
 				}
 				try
 				{
-					_resourceTargetFileExtension = Path.GetExtension(ResourceUrl.ToString());
+					// The URL's path alone, so a query string is not taken into the extension.
+					_resourceTargetFileExtension = Path.GetExtension(ResourceUrl.LocalPath);
 				}
 				catch (Exception ex)
 				{
@@ -134,12 +135,13 @@ namespace Tallavel.Download
 			{
 				// An override wins over NameOnly plus Extension. It is set from
 				// FileDownloader_ProgressChanged, from the extensionless fallback and as null when
-				// a rename is reset.
+				// a rename is reset. A compressed file always keeps its extension, so it never
+				// takes the name that ResourceTargetFileExtract unpacks it to.
 				if (!string.IsNullOrEmpty(_resourceTargetFileNameOverride))
 				{
 					return _resourceTargetFileNameOverride;
 				}
-				if (UseResourceTargetFileExtension && HasResourceTargetFileExtension)
+				if ((UseResourceTargetFileExtension || ResourceTargetFileIsCompressed) && HasResourceTargetFileExtension)
 				{
 					return ResourceTargetFileNameOnly + ResourceTargetFileExtension;
 				}
@@ -1507,22 +1509,36 @@ namespace Tallavel.Download
 					// the next request is conditional on it.
 					LastUpdatedDateTimeUtc = (!DateTimeUtility.IsNull(serverLastModifiedDate) ? serverLastModifiedDate.Value : DateTime.UtcNow);
 
-					if (!HasResourceObject)
+					// The new content replaces any object loaded from an older file.
+					// lock : just to ensure a complete memory lock
+					lock (_loaderSyncLock)
 					{
-						// lock : just to ensure a complete memory lock
-						lock (_loaderSyncLock)
-						{
-							if (!HasResourceObject)
-							{
-								LoadLocalResource();
-							}
-						}
+						LoadLocalResource();
 					}
 
 					LastValidatedDateTime = DateTime.Now;
 					// ResourceTargetFileExtract also returns false when the file is not
 					// compressed. This flag only takes effect in the rename-revert block below.
 					extractFailed = !ResourceTargetFileExtract(true);
+				}
+
+				// A failed or cancelled transfer removes the target file. A 304 never does,
+				// because the existing copy is still current. This runs before a swapped name is
+				// restored below, so only the partial compressed download is removed.
+				if (!notModified)
+				{
+					if (ResourceFileDownloadCancelled || !e.IsSuccessful)
+					{
+						try
+						{
+							DeleteResourceFile();
+						}
+						catch (Exception ex)
+						{
+							TelemetryApi.Instance.SendException(ex);
+							_logger.Error(ex, "An error occurred.");
+						}
+					}
 				}
 
 				// Set only when StartDownload swapped the name back to the compressed original. If
@@ -1540,24 +1556,6 @@ namespace Tallavel.Download
 						ResourceTargetFileName = null;
 					}
 					ResourceTargetFileNameRevertOnError = null;
-				}
-
-				// A failed or cancelled transfer removes the target file. A 304 never does,
-				// because the existing copy is still current.
-				if (!notModified)
-				{
-					if (ResourceFileDownloadCancelled || !e.IsSuccessful)
-					{
-						try
-						{
-							DeleteResourceFile();
-						}
-						catch (Exception ex)
-						{
-							TelemetryApi.Instance.SendException(ex);
-							_logger.Error(ex, "An error occurred.");
-						}
-					}
 				}
 
 				// Success requires a usable file on disk. A 304 keeps the old file and therefore
@@ -1656,6 +1654,13 @@ namespace Tallavel.Download
 									if (!Path.GetFullPath(folderPath).StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
 									{
 										_logger.Error("Skipping compressed entry outside of the extraction directory: {0}", entry.FullName);
+										continue;
+									}
+									// Subfolders are created first; a folder entry has no name and
+									// needs nothing more.
+									IoUtility.DirectoryCreate(folderPath, true);
+									if (string.IsNullOrEmpty(entry.Name))
+									{
 										continue;
 									}
 									entry.ExtractToFile(folderPath, overwrite);

@@ -268,10 +268,11 @@ namespace Tallavel.Download
                 if (useResourceTargetFileName)
                 {
                     // GetFileName can throw on a URL with characters not valid in a path; the
-                    // error is reported and the code falls back to a GUID name.
+                    // error is reported and the code falls back to a GUID name. Only the URL's
+                    // path is used, so a query string never becomes part of the name.
                     try
                     {
-                        resourceTargetFileName = Path.GetFileName(resourceUrl.ToString());
+                        resourceTargetFileName = Path.GetFileName(resourceUrl.LocalPath);
                     }
                     catch (Exception ex)
                     {
@@ -288,7 +289,7 @@ namespace Tallavel.Download
 
                     try
                     {
-                        var ext = Path.GetExtension(resourceUrl.ToString());
+                        var ext = Path.GetExtension(resourceUrl.LocalPath);
 
                         if (!string.IsNullOrEmpty(ext))
                         {
@@ -460,7 +461,8 @@ namespace Tallavel.Download
 
         /// <summary>
         /// This handler detaches itself and attaches the per-download handlers, so each download
-        /// cycle forwards Start exactly once.
+        /// cycle forwards Start exactly once; ResourceFile_DownloadComplete attaches it again for
+        /// the next download.
         /// </summary>
         private void ResourceFile_DownloadStart(object sender, EventArgs e)
         {
@@ -524,6 +526,9 @@ namespace Tallavel.Download
             resourceFile.DownloadSuccess -= ResourceFile_DownloadSuccess;
             resourceFile.DownloadFailed -= ResourceFile_DownloadFailed;
             resourceFile.DownloadComplete -= ResourceFile_DownloadComplete;
+            resourceFile.DownloadValidate -= ResourceFile_DownloadValidate;
+            resourceFile.DownloadStart -= ResourceFile_DownloadStart;
+            resourceFile.DownloadStart += ResourceFile_DownloadStart;
 
             lock (_resourceFilesSyncLock)
             {
@@ -959,8 +964,8 @@ namespace Tallavel.Download
             switch (localName)
             {
                 case "resourceFile":
-                    // Each read entry is registered with its Removed handler, the same as files
-                    // added at run time.
+                    // Each read entry is registered with its Removed and DownloadStart handlers,
+                    // the same as files added at run time, so its later downloads are saved.
                     var resourceFile = reader.ReadElementAsObject<ResourceFile>();
 
                     if (resourceFile != null)
@@ -974,6 +979,7 @@ namespace Tallavel.Download
 
                             _resourceFiles.Add(resourceFile);
                             resourceFile.Removed += ResourceFile_Removed;
+                            resourceFile.DownloadStart += ResourceFile_DownloadStart;
                         }
                     }
 

@@ -32,6 +32,10 @@ namespace Tallavel.Events
             AsyncState = state;
             _isCompleted = isCompleted;
             _isCompletedSynchronously = isCompleted;
+            if (isCompleted)
+            {
+                _waitHandle.Set();
+            }
         }
 
         /// <summary>
@@ -190,13 +194,13 @@ namespace Tallavel.Events
         /// <param name="completedSynchronously">True if the AsyncResult was completed synchronously</param>
         public virtual void Complete(T result, Boolean completedSynchronously = false)
         {
+            // Result is set before base.Complete signals completion, so waiters and the
+            // callback read it; base.Complete signals once.
             lock (SyncRoot)
             {
-                base.Complete(completedSynchronously);
                 Result = result;
+                base.Complete(completedSynchronously);
             }
-
-            SignalCompletion();
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Tallavel.ConnectivityModule.Utilities
         [ExcludeFromCodeCoverage]
         public static void DefaultPinger(SweepResult result, string url)
         {
-            var pinger = new Ping();
+            using var pinger = new Ping();
             var reply = pinger.Send(url);
 
             result.Status = reply.Status;

@@ -17,7 +17,7 @@ namespace Tallavel.AgentShellService.Schedule
 
         public Task Execute(IJobExecutionContext context)
         {
-            ServiceController serviceController = new ServiceController("Tallavel Agent Shell Service");
+            using ServiceController serviceController = new ServiceController("Tallavel Agent Shell Service");
             if (serviceController.Status.Equals(ServiceControllerStatus.Running))
             {
                 try

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Security;
 using System.Text;
 using Tallavel.Utilities.Api;
@@ -46,7 +47,7 @@ namespace Tallavel.RemotingModule.Utilities {
             }
             
             var ping = new PingRunner().Send(Host, 0, 1000);
-            if (ping == null) {
+            if (ping?.Status != IPStatus.Success) {
                 _logger.Info(@"The remote host {0} is not currently responding to pings", Host);
             } else {
                 _logger.Info(@"The remote host {0} responded to our ping", Host);

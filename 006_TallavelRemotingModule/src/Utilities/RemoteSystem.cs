@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Net;
+using System.Net.NetworkInformation;
 using Ookii.Dialogs.Wpf;
 using Tallavel.RemotingModule.Storage;
 using Tallavel.Storage;
@@ -119,7 +120,7 @@ namespace Tallavel.RemotingModule.Utilities {
 
         public static IPHostEntry ValidateAndTranslateTarget(string target) {
             try {
-                if (PingRunner.Send(target, 0, 1000) != null) {
+                if (PingRunner.Send(target, 0, 1000)?.Status == IPStatus.Success) {
                     _logger.Debug("Successful ping on target {0}", target);
 
                     return Lookup(target);

@@ -52,8 +52,8 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
                 var lastScan  = TallavelJsonConverter.ToDictionary(Store.LastScan);
                 var diff = scan.GetDiffSince(lastScan);
                 _logger.Debug("Diff created");
-                Cic = new CloudInventoryConverter(CloudInventoryDiffSerializer.Instance);
-                var finalPayload = Cic.Convert(diff);
+                var cic = new CloudInventoryConverter(CloudInventoryDiffSerializer.Instance);
+                var finalPayload = cic.Convert(diff);
                 _logger.Debug("Finished converting snapshot");
                 var response = AgentApi.Default.SendSingleRequest(Store.DiffPayloadEndpoint, finalPayload);
                 _logger.Info("Sent diff data to server");
@@ -98,9 +98,9 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
 
                 _logger.Info("Finished an inventory scan!");
 
-                Cic = new CloudInventoryConverter(CloudInventorySerializer.Instance);
-                var deviceEntries = Cic.ConvertDevice(scan);
-                var finalPayload = Cic.Convert(scan);
+                var cic = new CloudInventoryConverter(CloudInventorySerializer.Instance);
+                var deviceEntries = cic.ConvertDevice(scan);
+                var finalPayload = cic.Convert(scan);
 
                 foreach (var finalPayloadMember in finalPayload ?? new List<JsonApiEntry>())
                 {

@@ -258,9 +258,9 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
             try
             {
                 var outputList = new List<JsonApiEntry>();
-                var diskIndex = -1;
                 foreach (var entry in snap.LogicalDisks.Entries)
                 {
+                    var diskIndex = -1;
                     foreach (var logDisk in FullScanData.LogicalDisks.Entries)
                     {
                         if (logDisk.Id() == entry.Id())

@@ -64,7 +64,9 @@ namespace Tallavel.RemotingModule.Utilities.Snmp {
         }
         
         public virtual Snapshot Resolve(AgentParameters parameters, IPAddress target, SnmpSnapshot snapshot) {
-            return Resolve(parameters, BuildTarget(target), snapshot);
+            using (var udpTarget = BuildTarget(target)) {
+                return Resolve(parameters, udpTarget, snapshot);
+            }
         }
     }
 }

@@ -189,8 +189,8 @@ namespace Tallavel.Logging
             }
             else if (checkSecurity)
             {
-                // Ensure write access, this is by design.
-                IoUtility.DirectorySetAccessControl(LoggingDirectory, null /* Everyone */, FileSystemRights.Modify);
+                // Ensure write access for the account the agent runs as.
+                IoUtility.DirectorySetAccessControl(LoggingDirectory, IoUtility.DefaultSecurityCurrentUser, FileSystemRights.Modify);
             }
 
             // Load logging configuration.

@@ -29,14 +29,6 @@ namespace Tallavel.Types
     }
 
     /// <summary>
-    /// The finalizer passes false, so only unmanaged cleanup may run on the finalizer thread.
-    /// </summary>
-    ~CloneableBase()
-    {
-      Dispose(false);
-    }
-
-    /// <summary>
     /// The base copies nothing; each derived class copies its own state and should call base to
     /// keep the chain intact.
     /// </summary>

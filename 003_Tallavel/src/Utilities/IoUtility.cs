@@ -402,7 +402,7 @@ namespace Tallavel.Utilities
 
                     try
                     {
-                        DirectorySetAccessControl(directory.FullName, null, System.Security.AccessControl.FileSystemRights.FullControl);
+                        DirectorySetAccessControl(directory.FullName, DefaultSecurityCurrentUser, System.Security.AccessControl.FileSystemRights.FullControl);
                         directory.Refresh();
                     }
                     catch (Exception ex)
@@ -467,7 +467,7 @@ namespace Tallavel.Utilities
 
             try
             {
-                DirectorySetAccessControl(path, null, System.Security.AccessControl.FileSystemRights.FullControl);
+                DirectorySetAccessControl(path, DefaultSecurityCurrentUser, System.Security.AccessControl.FileSystemRights.FullControl);
             }
             catch (Exception ex)
             {
@@ -815,7 +815,7 @@ namespace Tallavel.Utilities
                 try { FileEnsureNormalAttributes(fileFullName); }
                 catch (Exception ex) { TelemetryApi.Instance.SendException(ex); _logger.Error(ex, "An error occurred."); }
 
-                try { FileSetAccessControl(new FileInfo(fileFullName)); }
+                try { FileSetAccessControl(new FileInfo(fileFullName), DefaultSecurityCurrentUser); }
                 catch (Exception ex) { TelemetryApi.Instance.SendException(ex); _logger.Error(ex, "An error occurred."); }
             }
 

@@ -12,7 +12,7 @@ namespace Tallavel.Utilities
 				return null;
 			}
 
-			if (data.Count == 0)
+			if (data.Count == 0 && keys != null && keys.Length > 0)
 			{
 				return null;
 			}
@@ -29,7 +29,7 @@ namespace Tallavel.Utilities
 				{
 					ret = dicRet[key];
 				}
-				else if (ret is List<TValue> ret2 && int.TryParse(key as string, out var idx) && ret2.Count > idx)
+				else if (ret is List<TValue> ret2 && int.TryParse(key as string, out var idx) && idx >= 0 && ret2.Count > idx)
 				{
 					ret = ret2[idx];
 				}

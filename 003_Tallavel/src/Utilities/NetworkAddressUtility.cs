@@ -161,10 +161,10 @@ namespace Tallavel.Utilities
 
         public static IEnumerable<IPAddress> GetIpRangeAddresses(IPAddress start, IPAddress end)
         {
-            int comparableStart = BitConverter.ToInt32(start.GetAddressBytes().Reverse().ToArray(), 0);
-            int comparableEnd = BitConverter.ToInt32(end.GetAddressBytes().Reverse().ToArray(), 0);
+            long comparableStart = BitConverter.ToUInt32(start.GetAddressBytes().Reverse().ToArray(), 0);
+            long comparableEnd = BitConverter.ToUInt32(end.GetAddressBytes().Reverse().ToArray(), 0);
 
-            for (int i = comparableStart; i <= comparableEnd; i++)
+            for (long i = comparableStart; i <= comparableEnd; i++)
             {
                 // GetBytes is little-endian, so bytes[3] holds the first octet.
                 byte[] bytes = BitConverter.GetBytes(i);

@@ -33,12 +33,13 @@ namespace Tallavel.Utilities
       var process = new Process { StartInfo = startInfo };
 
       process.Start();
+      // Output is read while the child runs, so a full pipe cannot stall it until the timeout.
+      var output = process.StandardOutput.ReadToEndAsync();
       // On timeout the result is "", and Close only releases the handle, so the child keeps
       // running.
       if (process.WaitForExit(waitTimeMilliseconds))
       {
-        // Output is read only after exit.
-        result.Append(process.StandardOutput.ReadToEnd());
+        result.Append(output.Result);
       }
       process.Close();
 

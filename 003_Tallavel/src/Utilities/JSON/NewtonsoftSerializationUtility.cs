@@ -175,7 +175,7 @@ namespace Tallavel.Utilities.JSON
         {
             JsonSerializer serializer = CreateJsonSerializer(type, extraTypes, settings);
 
-            object value = serializer.Deserialize(reader);
+            object value = serializer.Deserialize(reader, type);
 
             if (value != null && value.GetType() == typeof(Newtonsoft.Json.Linq.JObject))
                 return ((Newtonsoft.Json.Linq.JObject)value).ToObject(type, serializer);

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 
@@ -57,7 +58,14 @@ namespace Tallavel.Utilities.JSON.Converters
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            serializer.Serialize(writer, value);
+            // Written entry by entry: handing the dictionary itself back to the serializer would pick this converter again.
+            writer.WriteStartObject();
+            foreach (DictionaryEntry entry in (IDictionary)value)
+            {
+                writer.WritePropertyName(entry.Key.ToString());
+                serializer.Serialize(writer, entry.Value);
+            }
+            writer.WriteEndObject();
         }
 
     }

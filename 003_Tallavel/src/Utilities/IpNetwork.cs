@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -165,27 +164,18 @@ namespace Tallavel.Utilities
             }
         }
 
-        /// <summary>
-        /// Counts up from IpAddress on its bytes, so IPv6 networks of any size are covered; the
-        /// host bits are back at their first value after all 2^(MaximumCidr - Cidr) addresses.
-        /// </summary>
         public IEnumerable<IPAddress> GetNetworkAddresses()
         {
+            var count = Math.Pow(2, MaximumCidr - Cidr);
+            // Counted up on the address bytes, so IPv6 addresses are stepped in full too.
             var bytes = IpAddress.GetAddressBytes();
-            var first = (byte[])bytes.Clone();
-            var hostBits = MaximumCidr - Cidr;
-            var partialByte = bytes.Length - 1 - hostBits / 8;
-            var partialMask = (1 << (hostBits % 8)) - 1;
 
-            do
+            for (double i = 0; i < count; ++i)
             {
                 IPAddress address = new IPAddress(bytes);
                 yield return address;
-
-                for (var i = bytes.Length - 1; i >= 0 && ++bytes[i] == 0; --i) { }
+                for (var b = bytes.Length - 1; b >= 0 && ++bytes[b] == 0; --b) { }
             }
-            while ((partialByte >= 0 && ((bytes[partialByte] ^ first[partialByte]) & partialMask) != 0)
-                   || !bytes.Skip(partialByte + 1).SequenceEqual(first.Skip(partialByte + 1)));
         }
 
         /// <summary>

@@ -50,12 +50,16 @@ namespace Tallavel.Utilities
 			}
 
 			var result = 0;
-			for (var i = start; i < array1.Length && (length == 0 || i < start + length); i++)
+			for (var i = start; (i < array1.Length || i < array2.Length) && (length == 0 || i < start + length); i++)
 			{
 				var testValue = default(TComparable);
 				if (i < array1.Length)
 				{
 					testValue = array1[i];
+				}
+				else
+				{
+					return -1;
 				}
 
 				TComparable testValue2;

@@ -514,7 +514,8 @@ namespace Tallavel.Utilities
 
 					if (fs == null && !isOwner)
 					{
-						break;
+						Thread.Sleep(SleepDuration);
+						continue;
 					}
 
 					action();
@@ -591,9 +592,9 @@ namespace Tallavel.Utilities
 
 			var isOwner = default(bool);
 			var currentValue = default(int);
-			using (var fslock = AcquireFileStream(fs.Name, out isOwner, out currentValue, null, forOwnership: true, useLockByte: true, requireZeroCounter: false, lockOnOwnership: false))
+			using (var fslock = AcquireFileStream(fs.Name, out isOwner, out currentValue, null, forOwnership: true, useLockByte: true, requireZeroCounter: false, lockOnOwnership: true))
 			{
-				var finalCount2 = currentValue + 1;
+				var finalCount2 = currentValue;
 				FileStreamSetLockValue(fslock, finalCount2);
 				return finalCount2;
 			}
@@ -620,7 +621,7 @@ namespace Tallavel.Utilities
 			var currentValue = default(int);
 			using (var fslock = AcquireFileStream(fs.Name, out isOwner, out currentValue, null, forOwnership: true, useLockByte: true, requireZeroCounter: false, lockOnOwnership: false))
 			{
-				var finalCount2 = currentValue - 1;
+				var finalCount2 = currentValue;
 				FileStreamSetLockValue(fslock, finalCount2);
 				return finalCount2;
 			}

@@ -191,7 +191,7 @@ namespace Tallavel.Utilities
 
         public static int CompareDatesOnly(DateTime test1, DateTime test2)
         {
-            return test1.Date.CompareTo(ConvertToKind(test2.Date, test1.Kind));
+            return test1.Date.CompareTo(ConvertToKind(test2, test1.Kind).Date);
         }
 
         public static int CompareDateTimes(DateTime? test1, DateTime? test2, TimeSpan allowableDelta = default(TimeSpan))
@@ -475,6 +475,7 @@ namespace Tallavel.Utilities
 
         public static Filetime ToFileTime(DateTime datetime)
         {
+            datetime = ConvertToKind(datetime, DateTimeKind.Utc);
             Systemtime systemTime = new Systemtime()
             {
                 Year = (short)datetime.Year,

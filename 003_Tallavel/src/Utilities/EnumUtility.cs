@@ -228,7 +228,7 @@ namespace Tallavel.Utilities
 			where TEnumType : struct
 		{
 			var enumType = typeof(TEnumType);
-			return (TEnumType)EnumGetFromDescription(description, enumType, typeof(DescriptionAttribute));
+			return (TEnumType)(EnumGetFromDescription(description, enumType, typeof(DescriptionAttribute)) ?? default(TEnumType));
 		}
 
 		public static TEnumType EnumGetFromDescription<TEnumType, TAttributeType>(string description)
@@ -236,7 +236,7 @@ namespace Tallavel.Utilities
 			where TAttributeType : DescriptionAttribute
 		{
 			var enumType = typeof(TEnumType);
-			return (TEnumType)EnumGetFromDescription(description, enumType, typeof(TAttributeType));
+			return (TEnumType)(EnumGetFromDescription(description, enumType, typeof(TAttributeType)) ?? default(TEnumType));
 		}
 
 		public static object EnumGetFromDescription(string description, Type enumType)

@@ -130,14 +130,20 @@ namespace Tallavel.Utilities
         return 1;
       }
       var compResult = 0;
-      // A length of 0 means compare to the end of list1. Example: start=1, length=2 compares
-      // indices 1 and 2 only.
-      for (var index = start; index < list1.Count && (length == 0 || index < (start + length)); index++)
+      // A length of 0 means compare to the end of the longer list. Example: start=1, length=2
+      // compares indices 1 and 2 only.
+      for (var index = start; (index < list1.Count || index < list2.Count) && (length == 0 || index < (start + length)); index++)
       {
         var item1 = default(TComparable);
         if (index < list1.Count)
         {
           item1 = list1[index];
+        }
+        else
+        {
+          // list1 ran out first within the range, so list1 is less. Example: [1,2] against
+          // [1,2,3] gives -1.
+          return -1;
         }
         TComparable item2;
         if (index < list2.Count)
@@ -210,9 +216,9 @@ namespace Tallavel.Utilities
       }
       if (start == 0 && length > list.Count)
       {
-        // This returns the input instance itself, not a copy. Example: for 5 items, Subset(list,
-        // 0, 6) returns list, but Subset(list, 0) returns a new list.
-        return list;
+        // The whole list is wanted, so a copy of all of it is returned. Example: for 5 items,
+        // Subset(list, 0, 6) returns a new list of the 5 items.
+        return new List<T>(list);
       }
       var retList = new List<T>(length);
       for (var index = start; (index < list.Count) && (retList.Count < length); index++)

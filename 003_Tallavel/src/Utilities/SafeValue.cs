@@ -453,7 +453,7 @@ namespace Tallavel.Utilities
             if(IsNull(value)) return defaultValue;
             try
             {
-                return (float)Convert.ToDecimal(value);
+                return Convert.ToSingle(value);
             }
             catch(Exception ex)
             {
@@ -858,7 +858,7 @@ namespace Tallavel.Utilities
         #region Convert To Generic
         public static object Generic(Type convertToType, object value, object defaultValue = null)
         {
-            if(SafeValue.IsNull(value)) return null;
+            if(SafeValue.IsNull(value)) return defaultValue;
 
             if(SafeValue.IsNull(convertToType)) return value;
 
@@ -867,6 +867,8 @@ namespace Tallavel.Utilities
             if(convertToType.IsEnum) return SafeValue.Enum(convertToType, value, defaultValue);
 
             if(convertToType == typeof(string)) return SafeValue.String(value, (string)defaultValue);
+
+            if(defaultValue == null && convertToType.IsValueType) defaultValue = Activator.CreateInstance(convertToType);
 
             if(convertToType == typeof(int)) return SafeValue.Integer(value, (int)defaultValue);
             if(convertToType == typeof(int?)) return SafeValue.NullableInteger(value, (int?)defaultValue);

@@ -45,7 +45,7 @@ namespace Tallavel.Utilities
 
             foreach (var value in values)
             {
-                var span = value.Value;
+                var span = value.GetValueOrDefault();
                 try
                 {
                     if (IsNullOrZero(span) == false)

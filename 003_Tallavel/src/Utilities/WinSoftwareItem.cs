@@ -13,7 +13,7 @@ namespace Tallavel.Utilities
             {
                 string twelveDigitVersionHex = decimalVersion.ToString("X");
 
-                for (; twelveDigitVersionHex.Length < 7; twelveDigitVersionHex = "0" + twelveDigitVersionHex)
+                for (; twelveDigitVersionHex.Length < 8; twelveDigitVersionHex = "0" + twelveDigitVersionHex)
                 {
 
                 }
@@ -23,9 +23,6 @@ namespace Tallavel.Utilities
                     string majorHex = twelveDigitVersionHex.Substring(0, 2);
                     string minorHex = twelveDigitVersionHex.Substring(2, 2);
                     string remainderHex = twelveDigitVersionHex.Substring(4, twelveDigitVersionHex.Length - 4);
-
-                    majorHex = majorHex.Substring(1, 1) + majorHex.Substring(0, 1);
-                    minorHex = minorHex.Substring(1, 1) + minorHex.Substring(0, 1);
 
                     int major = int.Parse(majorHex, NumberStyles.HexNumber);
                     int minor = int.Parse(minorHex, NumberStyles.HexNumber);

@@ -96,7 +96,7 @@ namespace Tallavel.Tests
         {
             ScheduleManager.Lock();
             ScheduleManager.AddSchedule(typeof(CountingJob), _name, TimeSpan.FromMinutes(10));
-            Assert.False(ScheduleManager.IsScheduleEnabled(_name));
+            Assert.True(ScheduleManager.IsScheduleEnabled(_name));
             Assert.Equal(TriggerState.Paused, State());
 
             ScheduleManager.ResumeScheduleTrigger(_name);
@@ -105,6 +105,39 @@ namespace Tallavel.Tests
             ScheduleManager.Unlock();
             ScheduleManager.ResumeScheduleTrigger(_name);
             Assert.Equal(TriggerState.Normal, State());
+        }
+
+        [Fact]
+        public void ResumeAllSchedules_AfterUnlock_ResumesWhatWasAddedOrUpdatedWhileLocked()
+        {
+            ScheduleManager.Lock();
+            ScheduleManager.AddSchedule(typeof(CountingJob), _name, TimeSpan.FromMinutes(10));
+            ScheduleManager.UpdateSchedule(_name, TimeSpan.FromMinutes(20));
+            Assert.Equal(TriggerState.Paused, State());
+
+            ScheduleManager.Unlock();
+            ScheduleManager.ResumeAllSchedules();
+            Assert.Equal(TriggerState.Normal, State());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ResumeAllSchedules_AfterClearOrReset_HasNothingLeftToResume(bool reset)
+        {
+            ScheduleManager.AddSchedule(typeof(CountingJob), _name, TimeSpan.FromMinutes(10), startNow: false);
+
+            if (reset)
+            {
+                ScheduleManager.Reset();
+            }
+            else
+            {
+                ScheduleManager.Clear();
+            }
+
+            ScheduleManager.ResumeAllSchedules();
+            Assert.False(ScheduleManager.ScheduleTriggerExists(_name));
         }
     }
 }

@@ -91,6 +91,17 @@ namespace Tallavel.Tests
         }
 
         [Fact]
+        public void ConfigurationListener_TakesTheServersBaseUrlAndTimeout()
+        {
+            var store = Load();
+
+            store.ConfigurationListener(new JObject { ["baseUrl"] = "https://agents.example/registrar", ["httpTimeout"] = 1234 });
+
+            Assert.Equal("https://agents.example/registrar/", store.BaseUrl);
+            Assert.Equal(1234, store.HttpTimeout);
+        }
+
+        [Fact]
         public void ModuleStore_SectionsSurviveSaveAndReload()
         {
             var store = CloudInventoryStore.Load(_dir, "store.json");

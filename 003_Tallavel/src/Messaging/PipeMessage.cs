@@ -79,15 +79,16 @@ namespace Tallavel.Messaging
                 {
                     try
                     {
-                        var process = Process.GetProcessById(SourcePid);
-                        var currentProcess = Process.GetCurrentProcess();
-
-                        // Under Mono another process's name is the runtime's (mono-sgen): its command
-                        // line names the program it runs.
-                        var commandLine = $"/proc/{SourcePid}/cmdline";
-                        _isSourceProcessValidated = string.Compare(process.ProcessName, currentProcess.ProcessName, true) == 0
-                            || (File.Exists(commandLine) && File.ReadAllText(commandLine).Split('\0')
-                                .Any(arg => string.Compare(Path.GetFileNameWithoutExtension(arg), currentProcess.ProcessName, true) == 0));
+                        using (var process = Process.GetProcessById(SourcePid))
+                        using (var currentProcess = Process.GetCurrentProcess())
+                        {
+                            // Under Mono another process's name is the runtime's (mono-sgen): its command
+                            // line names the program it runs.
+                            var commandLine = $"/proc/{SourcePid}/cmdline";
+                            _isSourceProcessValidated = string.Compare(process.ProcessName, currentProcess.ProcessName, true) == 0
+                                || (File.Exists(commandLine) && File.ReadAllText(commandLine).Split('\0')
+                                    .Any(arg => string.Compare(Path.GetFileNameWithoutExtension(arg), currentProcess.ProcessName, true) == 0));
+                        }
                     }
                     catch
                     {

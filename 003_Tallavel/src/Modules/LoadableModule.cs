@@ -25,8 +25,8 @@ namespace Tallavel.Modules
         public static ModuleMetaInfo LoadConfiguration(string path)
         {
             // Makes up to 5 attempts, sleeping ConcurrencyUtility.SleepDuration after each
-            // IOException. Other exceptions, such as bad JSON, go straight to the caller. Returns
-            // null once all attempts fail.
+            // IOException; the fifth IOException goes to the caller. Other exceptions, such as bad
+            // JSON, go straight to the caller.
             int retry = 0;
             while (retry < 5)
             {
@@ -40,7 +40,7 @@ namespace Tallavel.Modules
                 catch (IOException ex)
                 {
                     TelemetryApi.Instance.SendException(ex);
-                    if (retry >= 5)
+                    if (retry >= 4)
                     {
                         throw;
                     }

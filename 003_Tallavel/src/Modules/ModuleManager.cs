@@ -305,7 +305,10 @@ namespace Tallavel.Modules
                         return false;
                     }
                     _logger.Info("Attempting to load requirement {0}", path);
-                    AssemblyLoader.Load(path);
+                    if (AssemblyLoader.Load(path) == null)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)

@@ -36,13 +36,20 @@ namespace Tallavel.Scheduler
         {
             if (Monitor.TryEnter(Mutex, _maxWait))
             {
-                InstallationApi.RequestUpdates();
-                Monitor.Pulse(Mutex);
-                Monitor.Exit(Mutex);
-                // Nothing in this class resets the handle, so after the first completed run,
-                // waiters on FirstRunWaitHandle return at once.
-                _firstRunWaitHandle.Set();
-                _logger.Debug("Auto Update job is finished");
+                try
+                {
+                    InstallationApi.RequestUpdates();
+                }
+                finally
+                {
+                    // In finally, so a failed run still frees the lock. Nothing in this class
+                    // resets the handle, so after the first run, waiters on FirstRunWaitHandle
+                    // return at once.
+                    Monitor.Pulse(Mutex);
+                    Monitor.Exit(Mutex);
+                    _firstRunWaitHandle.Set();
+                    _logger.Debug("Auto Update job is finished");
+                }
             }
             else
             {

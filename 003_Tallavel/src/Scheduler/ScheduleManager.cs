@@ -265,6 +265,10 @@ namespace Tallavel.Scheduler
                     Destroy();
                 }
 
+                // The old triggers are gone, so their names go too; ResumeAllSchedules would not
+                // find them.
+                EnabledSchedules.Clear();
+
                 // Runs even when Scheduler was null, so Clear also recovers after Destroy.
                 CreateScheduler();
 
@@ -555,11 +559,10 @@ namespace Tallavel.Scheduler
 		{
 			if (startNow)
 			{
-				// A disabled or locked schedule is never started immediately. enabled is forced
-				// false through ref, so the caller pauses the trigger after scheduling.
+				// A disabled or locked schedule is never started immediately; the caller pauses the
+				// trigger after scheduling. A locked one keeps enabled, so its name stays listed.
 				if (!enabled || IsLocked)
 				{
-					enabled = false;
 					startNow = false;
 				}
 			}
@@ -591,7 +594,6 @@ namespace Tallavel.Scheduler
 		private static ITrigger HandleBuildSchedule(string name, TriggerBuilder builder, IJobDetail job, bool skipStartCheck = false, bool startNow = true, TimeSpan startDelay = new TimeSpan(), bool enabled = true)
 		{
 			var trigger = skipStartCheck ? builder.Build() : HandleBaseSchedule(name, builder, startNow, startDelay, ref enabled);
-			// Uses enabled after HandleBaseSchedule may have cleared it.
 			var lockDown = !enabled || IsLocked;
 			Scheduler.ScheduleJob(job, trigger).GetAwaiter().GetResult();
 
@@ -601,7 +603,10 @@ namespace Tallavel.Scheduler
 				// ScheduleJob.
 				PauseScheduleTrigger(name);
 			}
-			else
+
+			// An enabled schedule paused only by the lock is listed again, so ResumeAllSchedules
+			// resumes it after Unlock.
+			if (enabled)
 			{
 				MarkEnabled(true, name);
 			}
@@ -620,7 +625,9 @@ namespace Tallavel.Scheduler
 			{
 				PauseScheduleTrigger(name);
 			}
-			else
+
+			// As in HandleBuildSchedule, a schedule paused only by the lock stays listed.
+			if (enabled)
 			{
 				MarkEnabled(true, name);
 			}

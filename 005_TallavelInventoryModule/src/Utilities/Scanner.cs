@@ -238,6 +238,7 @@ namespace Tallavel.InventoryModule.Utilities
                 {
                     TelemetryApi.Instance.SendException(e);
                     _logger.Error(e, "Encountered an error while scanning!");
+                    throw;
                 }
 
                 return scriptResults;

@@ -642,8 +642,8 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					{
 						if (dictionary.ContainsKey(key))
 						{
-							IDictionary<string, object> dictionary2 = snapshot2.ScanData[key] as Dictionary<string, object>;
-							if (dictionary2 != null && dictionary2.Count > 0)
+							ICollection collection = snapshot2.ScanData[key] as ICollection;
+							if (snapshot2.ScanData[key] == null || (collection != null && collection.Count == 0))
 							{
 								continue;
 							}

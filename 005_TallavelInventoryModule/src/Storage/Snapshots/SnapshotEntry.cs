@@ -225,9 +225,9 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
         {
             unchecked
             {
-                var hashCode = ((DataModel != null) ? DataModel.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ ((BasePath != null) ? BasePath.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ HasData.GetHashCode();
+                // Built from the same field values that Equals compares (lists, compared by content, add nothing)
+                var hashCode = GetType().GetHashCode();
+                Comparator(this, (name, oldVal, newVal, type) => hashCode = (hashCode * 397) ^ ((newVal != null && !IsListType(newVal)) ? newVal.GetHashCode() : 0));
                 return hashCode;
             }
         }        
@@ -241,7 +241,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
                 if (snapshot != null)
                 {
                     object newVal = property.GetValue(this);
-                    object oldVal = property.GetValue(old);
+                    object oldVal = old != null ? property.GetValue(old) : null;
 
                     if (newVal == null && oldVal == null || ( newVal != null && newVal.Equals(oldVal)))
                     {
@@ -263,13 +263,13 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
                 if (snapshot != null)
                 {
                     var newVal = method.Invoke(this, null);
-                    var oldVal = method.Invoke(old, null);
+                    var oldVal = old != null ? method.Invoke(old, null) : null;
 
                     if (newVal == null && oldVal == null || (newVal != null && newVal.Equals(oldVal)))
                     {
                         doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
                     }
-                    else if (IsListType(newVal) && ListUtility.IsEqual(newVal as List<Object>, oldVal as List<Object>))
+                    else if (IsListType(newVal) && ListUtility.IsEqual((List<Object>) ListUtility.ConvertToList(newVal), (List<Object>) ListUtility.ConvertToList(oldVal)))
                     {
                         doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
                     }

@@ -61,7 +61,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 
                 if( dict != null && dict.ContainsKey( key ) )
                 {
-                    dataSet = dict[ key ] as IDictionary<string, object>;
+                    dataSet = dict[ key ];
                 }
                 else if( list != null )
                 {

@@ -54,9 +54,9 @@ namespace Tallavel.InventoryModule.Storage.Models.CollectionMembers
         }
 
         [SnapshotField("StartingOffset")]
-        public uint? StartingOffset
+        public ulong? StartingOffset
         {
-            get => GetSnapshotUIntValue("StartingOffset");
+            get => GetSnapshotULongValue("StartingOffset");
             set => SetSnapshotValue(value, "StartingOffset");
         }
 

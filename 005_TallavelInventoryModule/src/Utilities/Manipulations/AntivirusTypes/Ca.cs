@@ -20,7 +20,7 @@ namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
                 var lastMatch = File.ReadAllLines(logPath).LastOrDefault(l => match.IsMatch(l));
                 if (lastMatch != null)
                 {
-                    var sigDate = DateTime.Parse(lastMatch);
+                    var sigDate = DateTime.Parse(lastMatch.Substring(0, match.Match(lastMatch).Index).Trim(' ', '\t', '-', ':', '[', ']'));
 
                     Logger.Info("CA sigdate: {0}", sigDate);
                     var daysSinceUpdate = DateTime.Today.Subtract(sigDate).TotalDays;

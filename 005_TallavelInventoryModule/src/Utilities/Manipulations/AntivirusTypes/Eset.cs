@@ -1,5 +1,6 @@
 using Tallavel.InventoryModule.Storage.Models.CollectionMembers;
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
@@ -30,9 +31,10 @@ namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
                 if (sv != null)
                 {
                     var svs = sv.ToString();
-                    if (Regex.Match(svs, @"\((\d+)\)").Success)
+                    var svm = Regex.Match(svs, @"\((\d+)\)");
+                    if (svm.Success)
                     {
-                        var dfd = DateTime.Parse(svs);
+                        var dfd = DateTime.ParseExact(svm.Groups[1].Value, "yyyyMMdd", CultureInfo.InvariantCulture);
                         var daysSinceUpdate = DateTime.Today.Subtract(dfd).TotalDays;
                         UpToDate = daysSinceUpdate < 4 ? 1 : 0;
 

@@ -110,7 +110,7 @@ namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
         {
             if( String.IsNullOrEmpty( vendor ) )
             {
-                Vendor = vendor;
+                Vendor = "Trend Micro";
             }
             var installLocation = softwareEntry.InstallLocation;
             if( String.IsNullOrEmpty( installLocation ) )

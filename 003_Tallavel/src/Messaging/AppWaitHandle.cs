@@ -162,7 +162,7 @@ namespace Tallavel.Messaging
 
         public static bool WaitForHandleSet(int timeoutMilliseconds = -1)
         {
-            return WaitForHandleSet(DefaultAppHandleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds));
+            return WaitForHandleSet(DefaultAppHandleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds), false);
         }
 
         public static bool WaitForHandleSet(TimeSpan timeout = default)

@@ -55,7 +55,7 @@ namespace Tallavel.Messaging
                     // if we need to recreate, lets delete it first
                     if (recreate)
                     {
-                        IoUtility.FileDelete(file);
+                        DisposePipe(pipeName);
                     }
 
                     recreate = IoUtility.FileExists(file);
@@ -97,6 +97,13 @@ namespace Tallavel.Messaging
                     if (IoUtility.FileExists(file))
                     {
                         IoUtility.FileDelete(file);
+                    }
+
+                    // and of its cached stream, which would still write to the deleted pipe
+                    if (Streams.TryGetValue(pipeName, out var stream))
+                    {
+                        Streams.Remove(pipeName);
+                        stream.Dispose();
                     }
                 }
                 catch (System.Exception ex)

@@ -273,7 +273,7 @@ namespace Tallavel.Utilities.XML
                 // any current element differs from null, so it is always stepped into.
                 if (LocalName != name)
                 {
-                    ReadStartElement(name);
+                    ReadStartElement();
                     if (NodeType == XmlNodeType.Element)
                     {
                         MoveToContent();
@@ -356,7 +356,7 @@ namespace Tallavel.Utilities.XML
 
                 if (LocalName != name)
                 {
-                    ReadStartElement(name);
+                    ReadStartElement();
                     if (NodeType == XmlNodeType.Element)
                     {
                         MoveToContent();
@@ -530,12 +530,17 @@ namespace Tallavel.Utilities.XML
             }
 
             string value = string.Empty;
+            // An empty element kept for its attributes has no end tag of its own.
+            bool isEmptyElement = IsEmptyElement;
             if (ReadStartElementAndMoveToContent(name))
             {
                 value = ReadContentAsString();
             }
 
-            ReadEndElement();
+            if (!isEmptyElement)
+            {
+                ReadEndElement();
+            }
             return value;
         }
 
@@ -727,7 +732,7 @@ namespace Tallavel.Utilities.XML
             string str = ReadElementAsString(name);
             if (string.IsNullOrEmpty(str))
             {
-                return 0;
+                return null;
             }
 
             return SafeValue.NullableDouble(str);
@@ -787,10 +792,14 @@ namespace Tallavel.Utilities.XML
                 return null;
             }
 
+            bool isEmptyElement = IsEmptyElement;
             ReadStartElement(name);
             MoveToContent();
             var value = (byte[])ReadContentAs(typeof (byte[]), null);
-            ReadEndElement();
+            if (!isEmptyElement)
+            {
+                ReadEndElement();
+            }
             return value;
         }
 

@@ -229,22 +229,18 @@ namespace Tallavel.Utilities.XML
         }
 
         /// <summary>
-        /// Opens an element and, when there is a value, nests a second element of the same name
-        /// inside it. For example, name "d" gives &lt;d&gt;&lt;d&gt;…&lt;/d&gt;&lt;/d&gt;.
+        /// A value is written as WriteElementDateTime writes it; no value gives a nil element.
         /// </summary>
         public void WriteElementNullableDateTime( string name, DateTime? value, DateTimeStyles style = DateTimeStyles.RoundtripKind )
         {
-            WriteStartElement( name );
-
             if ( value.HasValue )
             {
                 WriteElementDateTime( name, value.Value, style );
             }
             else
             {
-                WriteNullTagLiteral();
+                WriteElement( name );
             }
-            WriteEndElement();
         }
 
         public void WriteElementBool( string name, bool value, bool lowerCase = false ) { WriteElementEnum( name, value, lowerCase ); }

@@ -191,12 +191,13 @@ namespace Tallavel.Utilities.XML
             try
             {
                 // Flushing pushes buffered output into the stream before it is read; a failure is
-                // reported rather than thrown.
+                // reported and thrown again, so SaveXml's retry sees it.
                 xmlWriter.Flush();
             }
             catch (Exception ex)
             {
                 Api.TelemetryApi.Instance.SendException(ex);
+                throw;
             }
         }
 
@@ -217,6 +218,7 @@ namespace Tallavel.Utilities.XML
             catch (Exception ex)
             {
                 Api.TelemetryApi.Instance.SendException(ex);
+                throw;
             }
 
         }
@@ -269,6 +271,7 @@ namespace Tallavel.Utilities.XML
             catch (Exception ex)
             {
                 Api.TelemetryApi.Instance.SendException(ex);
+                throw;
             }
         }
 
@@ -291,6 +294,7 @@ namespace Tallavel.Utilities.XML
             catch (Exception ex)
             {
                 Api.TelemetryApi.Instance.SendException(ex);
+                throw;
             }
         }
         #endregion

@@ -18,7 +18,7 @@ namespace Tallavel.Utilities
 
             IDictionary newDictionary;
 
-            if(type.IsGenericTypeDefinition)
+            if(type.IsGenericType)
             {
                 Type[] typeArgs = type.GetGenericArguments();
 

@@ -15,7 +15,7 @@ namespace Tallavel.InventoryModule.Utilities
 	using Tallavel.Utilities;
 	using Tallavel.Utilities.Api;
 	
-	public abstract class ScanInstance
+	public abstract class ScanInstance : IDisposable
 	{
 		#region Private Fields
 
@@ -300,6 +300,16 @@ namespace Tallavel.InventoryModule.Utilities
 			}
 
             return scanResults;
+		}
+
+		/// <summary>
+		/// Releases the wait event, mutex and token source of the scan instance.
+		/// </summary>
+		public void Dispose()
+		{
+			Event.Dispose();
+			Mutex.Dispose();
+			TokenSource.Dispose();
 		}
 
 		/// <summary>

@@ -34,8 +34,8 @@ namespace Tallavel.Utilities
 		public static readonly TimeSpan SleepDuration = TimeSpan.FromMilliseconds(500);
 		private static Dictionary<string, object> _pathSyncLocks = new Dictionary<string, object>();
 		private static readonly object _pathSyncLocksLock = new object();
-		private static readonly string _unauthorizedLockFail = ($"Unable to obtain lock file access on '{"{0}"}' for operations on '{"{1}"}'.\r\nThis may mean that a different user or administator is holding this lock and that this process does not have permission to access it.\r\n" +
-			$"If no other process is currently performing an operation on this file it may mean that an earlier process crashed and left an inaccessible lock file,\r\nin this case removing the file '{"{0}"}' will allow the application to continue.").Replace(Environment.NewLine, "");
+		private static readonly string _unauthorizedLockFail = ("Unable to obtain lock file access on '{0}' for operations on '{1}'.\r\nThis may mean that a different user or administator is holding this lock and that this process does not have permission to access it.\r\n" +
+			"If no other process is currently performing an operation on this file it may mean that an earlier process crashed and left an inaccessible lock file,\r\nin this case removing the file '{0}' will allow the application to continue.").Replace(Environment.NewLine, "");
 
 		#endregion
 
@@ -118,7 +118,7 @@ namespace Tallavel.Utilities
 
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Trace($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}", fileFullName, lockFileFullName);
+			_logger.Trace("fileFullName='{0}'; lockFileFullName={1}", fileFullName, lockFileFullName);
 
 			try
 			{
@@ -163,7 +163,7 @@ namespace Tallavel.Utilities
 
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Trace($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}", fileFullName, lockFileFullName);
+			_logger.Trace("fileFullName='{0}'; lockFileFullName={1}", fileFullName, lockFileFullName);
 
 			try
 			{
@@ -191,7 +191,7 @@ namespace Tallavel.Utilities
 								return UNLOCKED;
 							}
 
-							_logger.Trace($"returned {"{0}"}", currentValue);
+							_logger.Trace("returned {0}", currentValue);
 							return currentValue;
 						}
 					}
@@ -210,7 +210,7 @@ namespace Tallavel.Utilities
 				return LOCKED;
 			}
 
-			_logger.Trace($"returned {"{0}"}", UNLOCKED);
+			_logger.Trace("returned {0}", UNLOCKED);
 			return UNLOCKED;
 		}
 
@@ -226,7 +226,7 @@ namespace Tallavel.Utilities
 
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Debug($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}", fileFullName, lockFileFullName);
+			_logger.Debug("fileFullName='{0}'; lockFileFullName={1}", fileFullName, lockFileFullName);
 
 			lock (syncLock)
 			{
@@ -256,7 +256,7 @@ namespace Tallavel.Utilities
 			var accessRetries = NUMBER_OF_RETRIES;
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Debug($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}; waitForFileExists={"{2}"}; requireZeroCounter={"{3}"}; timeout={"{4}"}"
+			_logger.Debug("fileFullName='{0}'; lockFileFullName={1}; waitForFileExists={2}; requireZeroCounter={3}; timeout={4}"
 				, fileFullName, lockFileFullName, waitForFileExists, requireZeroCounter, timeout.ToString());
 
 			var result = LOCKED;
@@ -276,12 +276,12 @@ namespace Tallavel.Utilities
 						{
 							if (foundExistingFile)
 							{
-								_logger.Debug($"returning {"{0}"} because file not found after existing", UNLOCKED);
+								_logger.Debug("returning {0} because file not found after existing", UNLOCKED);
 								return UNLOCKED;
 							}
 							else if (!waitForFileExists)
 							{
-								_logger.Debug($"returning {"{0}"} because no waitForFileExists", UNLOCKED);
+								_logger.Debug("returning {0} because no waitForFileExists", UNLOCKED);
 								return UNLOCKED;
 							}
 						}
@@ -303,7 +303,7 @@ namespace Tallavel.Utilities
 								}
 								else
 								{
-									_logger.Trace($"found lock value {"{0}"}", result);
+									_logger.Trace("found lock value {0}", result);
 									if (!requireZeroCounter || result == 0)
 									{
 										break;
@@ -333,7 +333,7 @@ namespace Tallavel.Utilities
 				Thread.Sleep(SleepDuration);
 			} while (!TimeSpanUtility.IsTimeoutExpired(then, timeout, treatDefaultAsInfinite: true));
 
-			_logger.Trace($"returning {"{0}"}", result);
+			_logger.Trace("returning {0}", result);
 			return result;
 		}
 
@@ -359,7 +359,7 @@ namespace Tallavel.Utilities
 			var accessRetries = NUMBER_OF_RETRIES;
 			syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Trace($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}; timeout={"{2}"}; useLockByte={"{3}"}; lockOnOwnership={"{4}"}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte, lockOnOwnership);
+			_logger.Trace("fileFullName='{0}'; lockFileFullName={1}; timeout={2}; useLockByte={3}; lockOnOwnership={4}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte, lockOnOwnership);
 
 			var result = default(FileStream);
 			var then = DateTime.Now;
@@ -414,7 +414,7 @@ namespace Tallavel.Utilities
 			var unauthorizedAttemptsLeft = NUMBER_OF_RETRIES;
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Trace($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}; timeout={"{2}"}; useLockByte={"{3}"}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte);
+			_logger.Trace("fileFullName='{0}'; lockFileFullName={1}; timeout={2}; useLockByte={3}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte);
 
 			var isOwner = default(bool);
 			var then = DateTime.Now;
@@ -478,7 +478,7 @@ namespace Tallavel.Utilities
 			var accessRetries = NUMBER_OF_RETRIES;
 			var syncLock = default(object);
 			var lockFileFullName = FileLockPath(fileFullName, out syncLock);
-			_logger.Trace($"fileFullName='{"{0}"}'; lockFileFullName={"{1}"}; timeout={"{2}"}; useLockByte={"{3}"}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte);
+			_logger.Trace("fileFullName='{0}'; lockFileFullName={1}; timeout={2}; useLockByte={3}", fileFullName, lockFileFullName, timeout.ToString(), useLockByte);
 
 			var then = DateTime.Now;
 			do
@@ -643,7 +643,7 @@ namespace Tallavel.Utilities
 				fs.Seek(0, SeekOrigin.Begin);
 				var result = Math.Max(UNLOCKED, fs.ReadByte());
 				fs.Seek(0, SeekOrigin.Begin);
-				_logger.Trace($"Found value {"{0}"} on {"{1}"}", result, fs.Name);
+				_logger.Trace("Found value {0} on {1}", result, fs.Name);
 				return result;
 			}
 			catch (Exception ex)
@@ -669,7 +669,7 @@ namespace Tallavel.Utilities
 				fs.WriteByte((byte)value);
 				fs.Seek(0, SeekOrigin.Begin);
 				fs.Flush();
-				_logger.Trace($"Set value {"{0}"} on {"{1}"}", value, fs.Name);
+				_logger.Trace("Set value {0} on {1}", value, fs.Name);
 			}
 			catch (Exception ex)
 			{
@@ -704,7 +704,7 @@ namespace Tallavel.Utilities
 					}
 				}
 				fs.Seek(0, SeekOrigin.Begin);
-				_logger.Trace($"Found PID value {"{0}"} on {"{1}"}", result, fs.Name);
+				_logger.Trace("Found PID value {0} on {1}", result, fs.Name);
 				return result;
 			}
 			catch (Exception ex)
@@ -734,7 +734,7 @@ namespace Tallavel.Utilities
 					}
 				}
 
-				_logger.Trace($"Setting PID value {"{0}"} on {"{1}"}", _processId, fs.Name);
+				_logger.Trace("Setting PID value {0} on {1}", _processId, fs.Name);
 				var bytes = BitConverter.GetBytes(_processId);
 				fs.Seek(sizeof(byte), SeekOrigin.Begin);
 				fs.WriteByte((byte)bytes.Length);
@@ -816,7 +816,7 @@ namespace Tallavel.Utilities
 			}
 			try
 			{
-				_logger.Trace($"lockFileFullName='{"{0}"}'; forOwnership={"{1}"}; useLockByte={"{2}"}; requireZeroCounter={"{3}"}",
+				_logger.Trace("lockFileFullName='{0}'; forOwnership={1}; useLockByte={2}; requireZeroCounter={3}",
 					lockFileFullName, forOwnership, useLockByte, requireZeroCounter);
 
 				var fileExists = IoUtility.FileExists(lockFileFullName);
@@ -835,7 +835,7 @@ namespace Tallavel.Utilities
 					// validate the pid has not exited
 					if (!FileStreamValidatePid(fs, out var pid, out isOwner))
 					{
-						_logger.Debug($"lock file has invalid process id {"{0}"}: forOwnership={"{1}"}; isOwner={"{2}"}", pid, forOwnership, isOwner);
+						_logger.Debug("lock file has invalid process id {0}: forOwnership={1}; isOwner={2}", pid, forOwnership, isOwner);
 						// overwrite the client lock reference count
 						// reset the value and close the file to let it be deleted
 						if (!forOwnership)
@@ -868,7 +868,7 @@ namespace Tallavel.Utilities
 					currentValue = FileStreamGetLockValue(fs);
 					if (requireZeroCounter && currentValue > UNLOCKED)
 					{
-						_logger.Debug($"failing due to non-zero lock byte counter {"{0}"}", currentValue);
+						_logger.Debug("failing due to non-zero lock byte counter {0}", currentValue);
 						fs.Dispose();
 						fs = null;
 					}

@@ -102,10 +102,10 @@ namespace Tallavel.Utilities
 
 		public static string FilePathGetLockName(string fileFullName)
 		{
-			using (var md5 = SHA1.Create())
+			using (var sha1 = SHA1.Create())
 			{
 				var input = Path.IsPathRooted(fileFullName) ? Path.GetFullPath(fileFullName) : fileFullName;
-				return ToHex(md5.ComputeHash(Encoding.UTF32.GetBytes(input.ToUpperInvariant())));
+				return ToHex(sha1.ComputeHash(Encoding.UTF32.GetBytes(input.ToUpperInvariant())));
 			}
 		}
 
@@ -594,9 +594,9 @@ namespace Tallavel.Utilities
 			var currentValue = default(int);
 			using (var fslock = AcquireFileStream(fs.Name, out isOwner, out currentValue, null, forOwnership: true, useLockByte: true, requireZeroCounter: false, lockOnOwnership: true))
 			{
-				var finalCount2 = currentValue;
-				FileStreamSetLockValue(fslock, finalCount2);
-				return finalCount2;
+				var finalCount = currentValue;
+				FileStreamSetLockValue(fslock, finalCount);
+				return finalCount;
 			}
 		}
 
@@ -621,9 +621,9 @@ namespace Tallavel.Utilities
 			var currentValue = default(int);
 			using (var fslock = AcquireFileStream(fs.Name, out isOwner, out currentValue, null, forOwnership: true, useLockByte: true, requireZeroCounter: false, lockOnOwnership: false))
 			{
-				var finalCount2 = currentValue;
-				FileStreamSetLockValue(fslock, finalCount2);
-				return finalCount2;
+				var finalCount = currentValue;
+				FileStreamSetLockValue(fslock, finalCount);
+				return finalCount;
 			}
 		}
 

@@ -781,9 +781,8 @@ namespace Tallavel.Utilities
 			}
 			catch (System.ComponentModel.Win32Exception ex)
 			{
-				var errorRead = ex.NativeErrorCode;
 				// 5 = Access Denied... we don't have privileges... means there is another process
-				if (errorRead == 5)
+				if (ex.NativeErrorCode == 5)
 				{
 					return true;
 				}
@@ -894,7 +893,7 @@ namespace Tallavel.Utilities
 				// and do not wish to use the advisory lock byte
 				if (lockOnOwnership && !useLockByte)
 				{
-					fs.Lock(UNLOCKED, fs.Length);
+					fs.Lock(0, fs.Length);
 				}
 
 				isOwner = true;
@@ -928,7 +927,7 @@ namespace Tallavel.Utilities
 		/// <summary>
 		/// Waits until all WaitHandles in the input are signalled, works with STAThreads, this can end up being more durable in the unlikely event of thread aborts
 		/// </summary>
-		public static bool SafeWaitAll(WaitHandle[] handles, int timeoutMilliseconds = -1)
+		public static bool SafeWaitAll(WaitHandle[] handles, int timeoutMilliseconds = Timeout.Infinite)
 		{
 			return SafeWaitAll(handles, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds, false), false);
 		}

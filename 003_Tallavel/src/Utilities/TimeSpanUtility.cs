@@ -176,19 +176,19 @@ namespace Tallavel.Utilities
                     var parts = timeSpanString.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length > 0)
                     {
-                        var milliseconds = 0;
-                        var seconds = 0;
-                        var minutes = 0;
+                        var days = 0;
                         var hours = 0;
+                        var minutes = 0;
+                        var seconds = 0;
                         if (parts[0].Contains("."))
                         {
                             var sub = parts[0].Split('.');
                             if (sub.Length > 0)
                             {
-                                milliseconds = SafeValue.Integer(sub[0], 0);
+                                days = SafeValue.Integer(sub[0], 0);
                                 if (sub.Length > 1)
                                 {
-                                    seconds = SafeValue.Integer(sub[1], 0);
+                                    hours = SafeValue.Integer(sub[1], 0);
                                 }
                             }
                         }
@@ -196,19 +196,19 @@ namespace Tallavel.Utilities
                         switch (parts.Length)
                         {
                             case 3:
-                                seconds = SafeValue.Integer(parts[0], 0);
+                                hours = SafeValue.Integer(parts[0], 0);
                                 minutes = SafeValue.Integer(parts[1], 0);
-                                hours = SafeValue.Integer(parts[2], 0);
+                                seconds = SafeValue.Integer(parts[2], 0);
                                 break;
                             case 2:
                                 minutes = SafeValue.Integer(parts[0], 0);
-                                hours = SafeValue.Integer(parts[1], 0);
+                                seconds = SafeValue.Integer(parts[1], 0);
                                 break;
                             case 1:
-                                hours = SafeValue.Integer(parts[0], 0);
+                                seconds = SafeValue.Integer(parts[0], 0);
                                 break;
                         }
-                        time = new TimeSpan(milliseconds, seconds, minutes, hours, 0);
+                        time = new TimeSpan(days, hours, minutes, seconds, 0);
                         return time;
                     }
                 }

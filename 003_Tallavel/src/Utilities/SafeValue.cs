@@ -156,11 +156,9 @@ namespace Tallavel.Utilities
         public static TimeSpan? NullableTimeSpan(object value, TimeSpan? defaultValue = default(TimeSpan?))
         {
             if(IsNull(value)) return defaultValue;
-            TimeSpan time;
             if(value is System.TimeSpan)
             {
-                time = (TimeSpan)value;
-                return time;
+                return (TimeSpan)value;
             }
 
             if(!(value is string))
@@ -501,8 +499,7 @@ namespace Tallavel.Utilities
             if(IsNull(value)) return defaultValue;
             if(value is System.Guid)
             {
-                Guid guid = (Guid)value;
-                return guid;
+                return (Guid)value;
             }
 
             string text = SafeValue.String(value);

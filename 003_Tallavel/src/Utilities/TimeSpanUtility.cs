@@ -561,9 +561,7 @@ namespace Tallavel.Utilities
         public static TimeSpan GetTimeSpan(DateTime minDate, DateTime maxDate)
         {
             var minDateConverted = DateTimeUtility.ConvertToKind(minDate, maxDate.Kind);
-            var span = maxDate - minDateConverted;
-
-            return span;
+            return maxDate - minDateConverted;
         }
 
         public static TimeSpan GetTimeSpanRemaining(DateTime? focalDate, TimeSpan? maxTimeout)
@@ -601,9 +599,7 @@ namespace Tallavel.Utilities
 
             var t = GetTimeSpanRemaining(focalDate, maxTimeout);
 
-            var result = Max(MinTimeout, Min(MaxTimeout, t));
-
-            return result;
+            return Max(MinTimeout, Min(MaxTimeout, t));
         }
 
         public static TimeSpan GetTimeoutRemaining(DateTime focalDate, TimeSpan maxTimeout, bool treatDefaultAsInfinite = false)
@@ -623,9 +619,7 @@ namespace Tallavel.Utilities
 
             var t = GetTimeSpanRemaining(focalDate, maxTimeout);
 
-            var result = Max(MinTimeout, Min(MaxTimeout, t));
-
-            return result;
+            return Max(MinTimeout, Min(MaxTimeout, t));
         }
 
         public static bool IsTimeoutExpired(DateTime? focalDate, TimeSpan? maxTimeout, bool treatDefaultAsInfinite = false)

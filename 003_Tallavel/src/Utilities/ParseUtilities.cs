@@ -25,9 +25,9 @@ namespace Tallavel.Utilities
 			if (format != null)
 			{
 #pragma warning disable CA1305
-				if (DateTime.TryParseExact(input.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var result2))
+				if (DateTime.TryParseExact(input.ToString(), format, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var exactDate))
 				{
-					return result2;
+					return exactDate;
 				}
 #pragma warning restore CA1305
 			}
@@ -56,19 +56,19 @@ namespace Tallavel.Utilities
 							var hour = Int32.Parse(powershellDt.Substring(8, 2));
 							var minute = Int32.Parse(powershellDt.Substring(10, 2));
 							var sec = Int32.Parse(powershellDt.Substring(12, 2));
-							var ms = Int32.Parse(powershellDt.Substring(15, 6));
+							var microseconds = Int32.Parse(powershellDt.Substring(15, 6));
 
 							// Get the server tz as compared to GMT
 							var timezone = Int32.Parse(powershellDt.Substring(21));
 
 							// Create the date with the correct info
 							output = new DateTime(year, month, day, hour, minute, sec, 0, DateTimeKind.Utc);
-							output = output.AddTicks(ms * 10L);
+							output = output.AddTicks(microseconds * 10L);
 
 							// Subtract the gmt offset so we have the correct hour based on processing tz
 							var utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(output);
-							var hoursOffset = (utcOffset.Ticks / 600000000L) - timezone;
-							output = output.AddMinutes(hoursOffset);
+							var minutesOffset = (utcOffset.Ticks / TimeSpan.TicksPerMinute) - timezone;
+							output = output.AddMinutes(minutesOffset);
 
 							return true;
 						}

@@ -29,9 +29,9 @@ namespace Tallavel.Utilities
 				{
 					ret = dicRet[key];
 				}
-				else if (ret is List<TValue> ret2 && int.TryParse(key as string, out var idx) && idx >= 0 && ret2.Count > idx)
+				else if (ret is List<TValue> listRet && int.TryParse(key as string, out var idx) && idx >= 0 && listRet.Count > idx)
 				{
-					ret = ret2[idx];
+					ret = listRet[idx];
 				}
 				else
 				{
@@ -49,21 +49,21 @@ namespace Tallavel.Utilities
 
 		public static void SetValue(object value, string key, IDictionary<string, object> data, string[] pathToValue)
 		{
-			var timingManager = GetNestedValue(data, pathToValue);
+			var parent = GetNestedValue(data, pathToValue);
 
-			if (timingManager is Dictionary<string, object> dicTimingManger)
+			if (parent is Dictionary<string, object> parentDictionary)
 			{
-				if (dicTimingManger.ContainsKey(key))
+				if (parentDictionary.ContainsKey(key))
 				{
-					dicTimingManger.Remove(key);
-					dicTimingManger.Add(key, value);
+					parentDictionary.Remove(key);
+					parentDictionary.Add(key, value);
 				}
 				else
 				{
-					dicTimingManger.Add(key, value);
+					parentDictionary.Add(key, value);
 				}
 			}
-			else if (timingManager == null && pathToValue != null && pathToValue.Length > 0)
+			else if (parent == null && pathToValue != null && pathToValue.Length > 0)
 			{
 				object json = data;
 

@@ -38,7 +38,7 @@ namespace Tallavel.Utilities
         /// Matches a range in the third octet, e.g. "10.0.1-3.5". The fourth part may be digits, a
         /// digit range such as "0-255", or empty.
         /// </summary>
-        private static Regex _thridOctet  = new Regex(@"^(?<" + PREFIX_CAPTURE +
+        private static Regex _thirdOctet  = new Regex(@"^(?<" + PREFIX_CAPTURE +
                                                       @">(?:(?:2[0-4]\d|25[0-5]|[01]?\d\d?)\.){2})" +
                                                       @"((?<" + START_CAPTURE + @">2[0-4]\d|25[0-5]|[01]?\d\d?)-" +
                                                       @"(?<" + END_CAPTURE + @">2[0-4]\d|25[0-5]|[01]?\d\d?)\.)" +
@@ -202,9 +202,9 @@ namespace Tallavel.Utilities
                 return ipNetwork.GetNetworkAddresses();
             }
 
-            if (_thridOctet.Match(ipNetworkRange).Success)
+            if (_thirdOctet.Match(ipNetworkRange).Success)
             {
-                return GetIpRangeAddresses(BreakoutThridOctet(ipNetworkRange));
+                return GetIpRangeAddresses(BreakoutThirdOctet(ipNetworkRange));
             }
 
             Match match = _ipRangeRegex.Match(ipNetworkRange);
@@ -230,7 +230,7 @@ namespace Tallavel.Utilities
         /// exactly one "-". The range is inclusive: "1-3" yields three strings. Parsing happens
         /// lazily, on enumeration.
         /// </summary>
-        public static IEnumerable<string> BreakoutThridOctet(string ipNetworkRange)
+        public static IEnumerable<string> BreakoutThirdOctet(string ipNetworkRange)
         {
             String[] breakoutIP = ipNetworkRange.Split('.');
 

@@ -25,7 +25,7 @@ namespace Tallavel.Utilities
             }
         }
 
-        public static ManagementObjectCollection RunWMiQuery(SelectQuery query)
+        public static ManagementObjectCollection RunWmiQuery(SelectQuery query)
         {
             if (WmiQueryRunner == null)
                 ResetQueryRunner();
@@ -56,14 +56,14 @@ namespace Tallavel.Utilities
             return null;
         }
         
-        public static ManagementObjectCollection RunWMiQuery(string query)
+        public static ManagementObjectCollection RunWmiQuery(string query)
         {
             if (WmiQueryRunner == null)
                 ResetQueryRunner();
 
             try
             {
-                return RunWMiQuery(new SelectQuery(query));
+                return RunWmiQuery(new SelectQuery(query));
             }
             catch (Exception e)
             {

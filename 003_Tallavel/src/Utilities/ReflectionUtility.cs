@@ -79,17 +79,17 @@ namespace Tallavel.Utilities
         /// <summary>
         /// Returns a value indicating whether the object, or the type it holds, can be assigned to the base type.
         /// </summary>
-        public static bool IsImplementationOf<TEstBaseType>(object testDerived)
+        public static bool IsImplementationOf<TBaseType>(object testDerived)
         {
-            return IsImplementationOf(typeof(TEstBaseType), testDerived);
+            return IsImplementationOf(typeof(TBaseType), testDerived);
         }
 
         /// <summary>
         /// Returns a value indicating whether the derived type can be assigned to the base type.
         /// </summary>
-        public static bool IsImplementationOf<TEstBaseType>(this Type testDerivedType)
+        public static bool IsImplementationOf<TBaseType>(this Type testDerivedType)
         {
-            return IsImplementationOf(typeof(TEstBaseType), testDerivedType);
+            return IsImplementationOf(typeof(TBaseType), testDerivedType);
         }
 
         /// <summary>
@@ -242,16 +242,16 @@ namespace Tallavel.Utilities
                     for (int indx = 0; indx < methodParameters.Length; indx++)
                     {
                         Type parameter = parameterTypes[indx];
-                        System.Reflection.ParameterInfo targetMethodInfo = methodParameters[indx];
+                        System.Reflection.ParameterInfo methodParameter = methodParameters[indx];
 
                         Type methodArgType;
 
                         Type genericType = null;
-                        if (targetMethodInfo.ParameterType.IsGenericParameter || targetMethodInfo.ParameterType.IsGenericTypeDefinition)
+                        if (methodParameter.ParameterType.IsGenericParameter || methodParameter.ParameterType.IsGenericTypeDefinition)
                         {
-                            if (genericTypeParams != null && genericTypeParams.Length > targetMethodInfo.ParameterType.GenericParameterPosition)
+                            if (genericTypeParams != null && genericTypeParams.Length > methodParameter.ParameterType.GenericParameterPosition)
                             {
-                                genericType = genericTypeParams[targetMethodInfo.ParameterType.GenericParameterPosition];
+                                genericType = genericTypeParams[methodParameter.ParameterType.GenericParameterPosition];
                             }
                             else
                             {
@@ -260,11 +260,11 @@ namespace Tallavel.Utilities
                         }
                         if (genericType != null)
                         {
-                            methodArgType = ReflectionUtility.GetGenericType(targetMethodInfo.ParameterType, genericType);
+                            methodArgType = ReflectionUtility.GetGenericType(methodParameter.ParameterType, genericType);
                         }
                         else
                         {
-                            methodArgType = targetMethodInfo.ParameterType;
+                            methodArgType = methodParameter.ParameterType;
                         }
 
                         if (methodArgType == null || !ReflectionUtility.IsImplementationOf(methodArgType, parameter))

@@ -11,18 +11,18 @@ namespace Tallavel.Utilities
         {
             try
             {
-                string twelveDigitVersionHex = decimalVersion.ToString("X");
+                string versionHex = decimalVersion.ToString("X");
 
-                for (; twelveDigitVersionHex.Length < 8; twelveDigitVersionHex = "0" + twelveDigitVersionHex)
+                for (; versionHex.Length < 8; versionHex = "0" + versionHex)
                 {
 
                 }
 
-                if (!string.IsNullOrEmpty(twelveDigitVersionHex) && twelveDigitVersionHex.Length >= 5)
+                if (!string.IsNullOrEmpty(versionHex) && versionHex.Length >= 5)
                 {
-                    string majorHex = twelveDigitVersionHex.Substring(0, 2);
-                    string minorHex = twelveDigitVersionHex.Substring(2, 2);
-                    string remainderHex = twelveDigitVersionHex.Substring(4, twelveDigitVersionHex.Length - 4);
+                    string majorHex = versionHex.Substring(0, 2);
+                    string minorHex = versionHex.Substring(2, 2);
+                    string remainderHex = versionHex.Substring(4, versionHex.Length - 4);
 
                     int major = int.Parse(majorHex, NumberStyles.HexNumber);
                     int minor = int.Parse(minorHex, NumberStyles.HexNumber);

@@ -52,8 +52,8 @@ namespace Tallavel.Utilities
                             {
                                 try
                                 {
-                                    RegistryKey subkeys = key.OpenSubKey(subkey);
-                                    var software = new WinSoftwareItem(subkeys, subkey);
+                                    RegistryKey softwareKey = key.OpenSubKey(subkey);
+                                    var software = new WinSoftwareItem(softwareKey, subkey);
 
                                     // apparently some apps mark themselves as system components?
                                     if (software.IsSystemComponent)
@@ -120,8 +120,8 @@ namespace Tallavel.Utilities
                         {
                             try
                             {
-                                RegistryKey subkeys = key.OpenSubKey(subkey);
-                                var software = new WinSoftwareItem(subkeys, subkey);
+                                RegistryKey softwareKey = key.OpenSubKey(subkey);
+                                var software = new WinSoftwareItem(softwareKey, subkey);
 
                                 // apparently some apps mark themselves as system components?
                                 if (software.IsSystemComponent)

@@ -456,9 +456,9 @@ namespace Tallavel.Utilities
             catch { return false; }
         }
 
-        public static bool DirectoryExistsAndNotEmpty(DirectoryInfo file)
+        public static bool DirectoryExistsAndNotEmpty(DirectoryInfo directory)
         {
-            return file != null && DirectoryExistsAndNotEmpty(file.FullName);
+            return directory != null && DirectoryExistsAndNotEmpty(directory.FullName);
         }
 
         public static bool DirectoryDelete(string path, bool recursive = true)
@@ -516,9 +516,9 @@ namespace Tallavel.Utilities
             return !DirectoryExists(path);
         }
 
-        public static bool DirectoryDelete(DirectoryInfo file, bool recursive = true)
+        public static bool DirectoryDelete(DirectoryInfo directory, bool recursive = true)
         {
-            return file != null && DirectoryDelete(file.FullName, recursive);
+            return directory != null && DirectoryDelete(directory.FullName, recursive);
         }
 
         public static void DirectorySetAccessControl(string directoryFullName, SecurityIdentifier sid = null, System.Security.AccessControl.FileSystemRights rights = System.Security.AccessControl.FileSystemRights.FullControl)
@@ -680,12 +680,12 @@ namespace Tallavel.Utilities
             return File.Exists(fileFullName);
         }
 
-        public static bool FileExists(System.IO.FileInfo fileFullName)
+        public static bool FileExists(System.IO.FileInfo file)
         {
-            if (fileFullName == null) { return false; }
-            try   {  fileFullName.Refresh();  }
+            if (file == null) { return false; }
+            try   {  file.Refresh();  }
             catch (Exception ex) { TelemetryApi.Instance.SendException(ex); _logger.Error(ex, "An error occurred."); }
-            try { return fileFullName.Exists;  }
+            try { return file.Exists;  }
             catch (Exception ex) { TelemetryApi.Instance.SendException(ex); _logger.Error(ex, "An error occurred."); }
             return false;
         }

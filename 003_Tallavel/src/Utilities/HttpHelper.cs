@@ -247,9 +247,9 @@ namespace Tallavel.Utilities
       }
     }
 
-    private static bool ValidateHttps(string request)
+    private static bool ValidateHttps(string uri)
     {
-      if(request.ToLower().StartsWith("https://"))
+      if(uri.ToLower().StartsWith("https://"))
       {
         return true;
       }

@@ -275,7 +275,7 @@ namespace Tallavel.Utilities
       // example after a plain HTTP request.
       if(Certs.ContainsKey(host))
       {
-        byte[] publicKeyBytes = DictionaryUtility.GetValue(Certs, host, (byte[])null);
+        byte[] publicKeyBytes = DictionaryUtility.GetValue(Certs, host, null);
         return publicKeyBytes == null ? null : Convert.ToBase64String(publicKeyBytes);
       }
       _logger.Error("We shouldn't be able to get here in the code path. This means that someone was doing something malicious");

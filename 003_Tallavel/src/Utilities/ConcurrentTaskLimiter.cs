@@ -61,21 +61,21 @@ namespace Tallavel.Utilities
 
         public Mutex Checkout(TimeSpan timeout = default(TimeSpan))
         {
-            Mutex subtask;
+            Mutex token;
 
             if(timeout != default(TimeSpan))
             {
-                if(!_blockingTokens.TryTake(out subtask, timeout))
+                if(!_blockingTokens.TryTake(out token, timeout))
                 {
                     throw new TimeoutException("ConcurrentTaskLimiter timed out while waiting for a token");
                 }
             }
             else
             {
-                subtask = _blockingTokens.Take();
+                token = _blockingTokens.Take();
             }
 
-            return subtask;
+            return token;
         }
 
         public void Checkin(Mutex mutex)

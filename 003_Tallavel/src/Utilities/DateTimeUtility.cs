@@ -20,15 +20,15 @@ namespace Tallavel.Utilities
         public static DateTime FromChromeTime(Int64 chromeTime)
         {
             double milliseconds;
-            DateTime now;
+            DateTime date;
 
             try
             {
                 milliseconds = chromeTime / 1000.0;
 
-                now = ChromeEpoch;
+                date = ChromeEpoch;
 
-                now = now.AddMilliseconds(milliseconds);
+                date = date.AddMilliseconds(milliseconds);
             }
             catch(Exception ex)
             {
@@ -37,7 +37,7 @@ namespace Tallavel.Utilities
                 return DateTime.Now;
             }
 
-            return now;
+            return date;
         }
 
         public static Int64 ToChromeTime(DateTime date)

@@ -63,7 +63,7 @@ namespace Tallavel.Utilities {
                   // Returns as soon as either the token or the extra handle is signalled.
                   WaitHandle.WaitAny(new[] { cancelToken.WaitHandle, cancelWaitHandle }, timeout.Value, exitContext);
                } else {
-                  WaitHandle.WaitAny(new[] { cancelToken.WaitHandle, cancelWaitHandle }, -1, exitContext);
+                  WaitHandle.WaitAny(new[] { cancelToken.WaitHandle, cancelWaitHandle }, Timeout.Infinite, exitContext);
                }
             } else {
                if (timeout != null) {

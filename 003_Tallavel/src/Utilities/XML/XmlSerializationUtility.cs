@@ -537,7 +537,7 @@ namespace Tallavel.Utilities.XML
 
                 // Depth of the last element seen; used to stop after attribute callbacks once an
                 // element at that same depth comes up.
-                int startNodeDepth = 0;
+                int elementDepth = 0;
                 // Depth at entry; the loop stops if the callback moves the reader above it.
                 int startDepth = reader.Depth;
                 while (!reader.IsStartNodeEndElementOrOutside() && !reader.CancelRead)
@@ -548,7 +548,7 @@ namespace Tallavel.Utilities.XML
                             || nodeType == XmlNodeType.Text)
                     {
                         if (nodeType == XmlNodeType.Element)
-                            startNodeDepth = reader.Depth;
+                            elementDepth = reader.Depth;
 
                         //Read item, which may be a node or attribute, or end element...
                         readItemDelegate(reader);
@@ -559,7 +559,7 @@ namespace Tallavel.Utilities.XML
 
                         //When we encounter element and previously was attribute, stop attributes as we don't need
                         //to read 'down' an object/elements -only immediate child attributes
-                        if (nodeType == XmlNodeType.Attribute && reader.NodeType == XmlNodeType.Element && startNodeDepth == reader.Depth)
+                        if (nodeType == XmlNodeType.Attribute && reader.NodeType == XmlNodeType.Element && elementDepth == reader.Depth)
                             break;
                     }
                     else if (SpiceXmlReader.IsNodeTypeWhitespace(nodeType))

@@ -148,7 +148,7 @@ namespace Tallavel.Utilities.Api
             }
 
             _logger.Info("About to install {0}", filePath);
-            ProcessUtilities.RunProcessAsync("msiexec", "/quiet /i \"" + StripQuotes(filePath) + "\" " + InstallerArguments() + " /log \"" + StripQuotes(InstallationApi.GetLogPath("update.log")) + "\"", delegate (string a) { });
+            ProcessUtilities.RunProcessAsync("msiexec", "/quiet /i \"" + StripQuotes(filePath) + "\" " + InstallerArguments() + " /log \"" + StripQuotes(InstallationApi.GetLogPath("update.log")) + "\"", delegate (string output) { });
 
             ExecutionManager.Instance.SignalUpdate();
 

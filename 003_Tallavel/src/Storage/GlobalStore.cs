@@ -313,7 +313,7 @@ namespace Tallavel.Storage
         {
             try
             {
-                BaseUrl = (string)Extract<string>(config["baseUrl"], BaseUrl);
+                BaseUrl = Extract<string>(config["baseUrl"], BaseUrl);
                 HeartbeatPeriod = Extract<int>(config["heartbeatPeriod"], HEARTBEAT_INTERVAL_MINIMUM);
                 HttpTimeout = Extract<int>(config["httpTimeout"], 5000);
                 ConfigurationVersion = Extract<int>(config["version"], 0);

@@ -155,7 +155,7 @@ namespace Tallavel.Types {
 		public override bool Equals(object obj) {
 			// Goes to the static DisposableBase overload, so equality is reference identity only;
 			// an obj of any other type becomes null and compares false.
-			return Equals(obj as DisposableBase, this as DisposableBase);
+			return Equals(obj as DisposableBase, this);
 		}
 
 		/// <summary>

@@ -67,9 +67,7 @@ namespace Tallavel.Utilities.Api
                 if (!Types.ContainsKey(type))
                     return null;
 
-                var c = Types[type];
-
-                return BaseUrl + c.Endpoint;
+                return BaseUrl + Types[type].Endpoint;
             }
         }
 

@@ -18,7 +18,7 @@ namespace Tallavel.Logging
 			{
 				_logger.Info("Starting");
 
-				LoggingManager.CleanupLogDumps(40);
+				LoggingManager.CleanupLogDumps(LoggingManager.MAXIMUM_LOG_DUMPS);
 			}
 			catch (System.Exception ex)
 			{

@@ -48,7 +48,7 @@ namespace Tallavel.Logging
 			}
 
 			// always cleanup
-			LoggingManager.CleanupLogDumps(40);
+			LoggingManager.CleanupLogDumps(LoggingManager.MAXIMUM_LOG_DUMPS);
 		}
 
 		public static void DumpFileLog(HttpResponseMessage response, Exception httpException, string payload, bool forceLog = false)

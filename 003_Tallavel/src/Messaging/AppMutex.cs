@@ -205,7 +205,7 @@ namespace Tallavel.Messaging
         /// <summary>
         /// The default of -1 milliseconds is passed to TimeSpanUtility for conversion.
         /// </summary>
-        public static bool WaitForMutex(string mutexName, int timeoutMilliseconds = -1)
+        public static bool WaitForMutex(string mutexName, int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForMutex(mutexName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds), false);
         }

@@ -160,7 +160,7 @@ namespace Tallavel.Messaging
             return WaitForHandleSet(DefaultAppHandleName, Timeout.InfiniteTimeSpan, false);
         }
 
-        public static bool WaitForHandleSet(int timeoutMilliseconds = -1)
+        public static bool WaitForHandleSet(int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForHandleSet(DefaultAppHandleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds), false);
         }
@@ -175,7 +175,7 @@ namespace Tallavel.Messaging
             return WaitForHandleSet(handleName, Timeout.InfiniteTimeSpan, false);
         }
 
-        public static bool WaitForHandleSet(string handleName, int timeoutMilliseconds = -1)
+        public static bool WaitForHandleSet(string handleName, int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForHandleSet(handleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds), false);
         }

@@ -30,9 +30,9 @@ namespace Tallavel.Messaging
 
         public string GetUsage()
         {
-            var help = HelpText.AutoBuild(this, _ =>
+            var help = HelpText.AutoBuild(this, current =>
             {
-                HelpText.DefaultParsingErrorsHandler(this, _);
+                HelpText.DefaultParsingErrorsHandler(this, current);
             }, IsVerb);
 
             help.Heading = ConsoleListener.Instance.CommandLineHeader;

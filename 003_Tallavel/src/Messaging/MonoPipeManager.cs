@@ -45,28 +45,28 @@ namespace Tallavel.Messaging
                 {
                     var file = GetPipePath(pipeName);
 
-                    var recreate = IoUtility.FileExists(file);
+                    var exists = IoUtility.FileExists(file);
 
                     // if the overwrite flag is specified make sure the file isn't already there.
-                    if (recreate && !overwrite)
+                    if (exists && !overwrite)
                     {
                         return;
                     }
                     // if we need to recreate, lets delete it first
-                    if (recreate)
+                    if (exists)
                     {
                         DisposePipe(pipeName);
                     }
 
-                    recreate = IoUtility.FileExists(file);
-                    if (!recreate)
+                    exists = IoUtility.FileExists(file);
+                    if (!exists)
                     {
                         IoUtility.DirectoryCreate(Path.GetDirectoryName(file));
                         ProcessUtilities.RunProcess("mkfifo", file, wait: System.TimeSpan.FromSeconds(5));
-                        recreate = IoUtility.FileExists(file);
+                        exists = IoUtility.FileExists(file);
                     }
 
-                    if (recreate)
+                    if (exists)
                     {
                         // give everyone permissions to write
                         // if this is not the case then the admin run jobs will break

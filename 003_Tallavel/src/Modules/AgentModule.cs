@@ -23,12 +23,12 @@ namespace Tallavel.Modules
             string availableChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             int numberOfValidChars = availableChars.Length;
             var cryptoProvider = new RNGCryptoServiceProvider();
-            var fourChars = new byte[keyLength];
+            var randomBytes = new byte[keyLength];
             var stringBuilder = new StringBuilder();
 
-            cryptoProvider.GetBytes(fourChars);
+            cryptoProvider.GetBytes(randomBytes);
 
-            foreach (var item in fourChars)
+            foreach (var item in randomBytes)
             {
                 stringBuilder.Append(availableChars[item % numberOfValidChars]);
             }

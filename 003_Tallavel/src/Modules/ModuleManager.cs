@@ -208,7 +208,7 @@ namespace Tallavel.Modules
         /// requirements, then load the entry assembly. Any failure returns null. Exceptions are
         /// reported and swallowed here.
         /// </summary>
-        public LoadableModule LoadModule(string module, ModuleMetaInfo config)
+        public LoadableModule LoadModule(string moduleRoot, ModuleMetaInfo config)
         {
             LoadableModule retVal = null;
             try
@@ -224,7 +224,7 @@ namespace Tallavel.Modules
                 if (!containsKey)
                 {
                     //build the path to the module entry point, so we can verify it
-                    string entryPath = Path.Combine(module, entry);
+                    string entryPath = Path.Combine(moduleRoot, entry);
                     // The entry file's certificate is checked before any requirement or assembly
                     // is touched. A failure sets HasCertificateErrors, which stays set until
                     // ResetCertificateErrors.
@@ -235,14 +235,14 @@ namespace Tallavel.Modules
 
                         //load up the requirements, and if the requirements load properly
                         //then attempt to load the module's assembly itself
-                        if (LoadRequires(module, config))
+                        if (LoadRequires(moduleRoot, config))
                         {
                             _logger.Debug("Successfully loaded requirements");
                             // Plain case-sensitive substring test: "a.dll" passes, "A.DLL" does
                             // not.
                             if (entry.Contains(".dll"))
                             {
-                                retVal = LoadAssembly(module, entry, config);
+                                retVal = LoadAssembly(moduleRoot, entry, config);
                             }
                             else
                             {

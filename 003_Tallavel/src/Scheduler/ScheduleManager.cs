@@ -239,20 +239,20 @@ namespace Tallavel.Scheduler
         }
 
         /// <summary>
-        /// Rebuilds the scheduler under the lock. isPaused records whether the old scheduler was
+        /// Rebuilds the scheduler under the lock. wasStarted records whether the old scheduler was
         /// started, and only then is the new one started again.
         /// </summary>
         public static void Clear()
         {
             lock (Mutex)
             {
-                bool isPaused = false;
+                bool wasStarted = false;
 
                 if (Scheduler != null)
                 {
-                    isPaused = Scheduler.IsStarted;
+                    wasStarted = Scheduler.IsStarted;
 
-                    if (isPaused)
+                    if (wasStarted)
                     {
                         Scheduler.Standby().GetAwaiter().GetResult();
                     }
@@ -272,7 +272,7 @@ namespace Tallavel.Scheduler
                 // Runs even when Scheduler was null, so Clear also recovers after Destroy.
                 CreateScheduler();
 
-                if (isPaused)
+                if (wasStarted)
                 {
                     Scheduler.Start().GetAwaiter().GetResult();
                 }

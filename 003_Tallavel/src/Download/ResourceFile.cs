@@ -1415,12 +1415,12 @@ namespace Tallavel.Download
 				{
 					return;
 				}
-				var fileName = Path.GetExtension(Downloader.DownloadingFileName);
-				if (!string.IsNullOrEmpty(fileName))
+				var extension = Path.GetExtension(Downloader.DownloadingFileName);
+				if (!string.IsNullOrEmpty(extension))
 				{
-					_logger.Debug("Setting ResourceTargetFileExtension {0}", fileName);
+					_logger.Debug("Setting ResourceTargetFileExtension {0}", extension);
 
-					ResourceTargetFileExtension = fileName;
+					ResourceTargetFileExtension = extension;
 				}
 				_resourceTargetFileExtensionChecked = true;
 			}
@@ -1595,7 +1595,7 @@ namespace Tallavel.Download
 			_logger.Info("CacheKey={0}", CacheKey);
 
 			var removeSourceFile = false;
-			var decomppressedFiles = false;
+			var filesDecompressed = false;
 
 			var sourceFile = ResourceTargetFileFullName;
 			var destinationFile = Path.Combine(ResourceTargetDirectory, ResourceTargetFileNameOnly);
@@ -1647,32 +1647,32 @@ namespace Tallavel.Download
 								{
 									_logger.Debug("Extracting Compressed File: {0}", entry.FullName);
 
-									var folderPath = Path.Combine(destinationFile, entry.FullName);
+									var entryPath = Path.Combine(destinationFile, entry.FullName);
 									// Entries whose full path resolves outside the subfolder are
 									// skipped. For example, "..\other.txt" resolves beside the
 									// folder and is not extracted.
-									if (!Path.GetFullPath(folderPath).StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+									if (!Path.GetFullPath(entryPath).StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
 									{
 										_logger.Error("Skipping compressed entry outside of the extraction directory: {0}", entry.FullName);
 										continue;
 									}
 									// Subfolders are created first; a folder entry has no name and
 									// needs nothing more.
-									IoUtility.DirectoryCreate(folderPath, true);
+									IoUtility.DirectoryCreate(entryPath, true);
 									if (string.IsNullOrEmpty(entry.Name))
 									{
 										continue;
 									}
-									entry.ExtractToFile(folderPath, overwrite);
-									decomppressedFiles = true;
+									entry.ExtractToFile(entryPath, overwrite);
+									filesDecompressed = true;
 
-									if (IoUtility.FileExists(folderPath))
+									if (IoUtility.FileExists(entryPath))
 									{
 										if (_resourceTargetDecompressedFiles == null)
 										{
 											_resourceTargetDecompressedFiles = new List<string>();
 										}
-										_resourceTargetDecompressedFiles.Add(folderPath);
+										_resourceTargetDecompressedFiles.Add(entryPath);
 									}
 								}
 							}
@@ -1722,7 +1722,7 @@ namespace Tallavel.Download
 					IoUtility.FileDelete(sourceFile);
 				}
 			}
-			return decomppressedFiles || removeSourceFile;
+			return filesDecompressed || removeSourceFile;
 		}
 
 		// ------------------------------------------------------------------------------------------------------------------------

@@ -413,9 +413,7 @@ namespace Tallavel.Download
             lock (_resourceFilesSyncLock)
             {
                 // Case-insensitive match on CacheKey; the first match wins.
-                var result = _resourceFiles.Find(item => string.Compare(item.CacheKey, cacheKey, true) == 0);
-
-                return result;
+                return _resourceFiles.Find(item => string.Compare(item.CacheKey, cacheKey, true) == 0);
             }
         }
 
@@ -655,9 +653,7 @@ namespace Tallavel.Download
                 throw new FileNotFoundException(string.Format("Failed to read from embedded resourceFile '{0}'", embeddedResourceName));
             }
 
-            var result = AddManagedResourceObject(resourceObject, new Uri("file://" + resourceTargetFilePath), resourceTargetFileName, resourceTargetDirectory, resourceCacheKey, useResourceTargetFileExtension);
-
-            return result;
+            return AddManagedResourceObject(resourceObject, new Uri("file://" + resourceTargetFilePath), resourceTargetFileName, resourceTargetDirectory, resourceCacheKey, useResourceTargetFileExtension);
         }
 
         /// <summary>

@@ -131,9 +131,7 @@ namespace Tallavel.Messaging
                     TelemetryApi.Instance.SendException(ex);
                     _logger.Error(ex, "Could not add app-mutex access for the system account");
                 }
-                Mutex myMutex = new Mutex(true, mutexName, out createdNew, security);
-
-                return myMutex;
+                return new Mutex(true, mutexName, out createdNew, security);
             }
             catch (Exception ex)
             {

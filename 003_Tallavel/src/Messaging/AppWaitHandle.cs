@@ -106,9 +106,7 @@ namespace Tallavel.Messaging
                     _logger.Error(e, "Could not add app-wait-handle access for the system account");
                 }
 
-                var newHandle = new EventWaitHandle(initialState, EventResetMode.ManualReset, handleName, out createdNew, security);
-
-                return newHandle;
+                return new EventWaitHandle(initialState, EventResetMode.ManualReset, handleName, out createdNew, security);
             }
             catch (Exception e)
             {

@@ -321,8 +321,7 @@ namespace Tallavel.Scheduler
                     throw new ScheduleNotFoundException(name);
                 }
 
-                var trigger = Scheduler.GetTrigger(new TriggerKey(name)).GetAwaiter().GetResult();
-                return trigger;
+                return Scheduler.GetTrigger(new TriggerKey(name)).GetAwaiter().GetResult();
             }
         }
 

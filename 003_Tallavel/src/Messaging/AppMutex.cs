@@ -56,7 +56,7 @@ namespace Tallavel.Messaging
         /// Safely disposes of a mutex without throwing exceptions
         /// </summary>
         /// <param name="mutex">mutex to delete</param>
-        /// <param name="isOwner">is the current thread the owner of the semaphore</param>
+        /// <param name="isOwner">is the current thread the owner of the mutex</param>
         public static void DisposeMutex(Mutex mutex, string mutexName, bool isOwner)
         {
             if (mutex != null)

@@ -56,7 +56,7 @@ namespace Tallavel.Messaging
         /// Safely disposes of a mutex without throwing exceptions
         /// </summary>
         /// <param name="mutex">mutex to delete</param>
-        /// <param name="isOwner">is the current thread the owner of the semaphore</param>
+        /// <param name="isOwner">is the current thread the owner of the mutex</param>
         public static void DisposeMutex(Mutex mutex, string mutexName, bool isOwner)
         {
             if (mutex != null)
@@ -131,9 +131,7 @@ namespace Tallavel.Messaging
                     TelemetryApi.Instance.SendException(ex);
                     _logger.Error(ex, "Could not add app-mutex access for the system account");
                 }
-                Mutex myMutex = new Mutex(true, mutexName, out createdNew, security);
-
-                return myMutex;
+                return new Mutex(true, mutexName, out createdNew, security);
             }
             catch (Exception ex)
             {
@@ -205,7 +203,7 @@ namespace Tallavel.Messaging
         /// <summary>
         /// The default of -1 milliseconds is passed to TimeSpanUtility for conversion.
         /// </summary>
-        public static bool WaitForMutex(string mutexName, int timeoutMilliseconds = -1)
+        public static bool WaitForMutex(string mutexName, int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForMutex(mutexName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds), false);
         }

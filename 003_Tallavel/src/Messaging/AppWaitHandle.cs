@@ -106,9 +106,7 @@ namespace Tallavel.Messaging
                     _logger.Error(e, "Could not add app-wait-handle access for the system account");
                 }
 
-                var newHandle = new EventWaitHandle(initialState, EventResetMode.ManualReset, handleName, out createdNew, security);
-
-                return newHandle;
+                return new EventWaitHandle(initialState, EventResetMode.ManualReset, handleName, out createdNew, security);
             }
             catch (Exception e)
             {
@@ -160,7 +158,7 @@ namespace Tallavel.Messaging
             return WaitForHandleSet(DefaultAppHandleName, Timeout.InfiniteTimeSpan, false);
         }
 
-        public static bool WaitForHandleSet(int timeoutMilliseconds = -1)
+        public static bool WaitForHandleSet(int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForHandleSet(DefaultAppHandleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds), false);
         }
@@ -175,7 +173,7 @@ namespace Tallavel.Messaging
             return WaitForHandleSet(handleName, Timeout.InfiniteTimeSpan, false);
         }
 
-        public static bool WaitForHandleSet(string handleName, int timeoutMilliseconds = -1)
+        public static bool WaitForHandleSet(string handleName, int timeoutMilliseconds = Timeout.Infinite)
         {
             return WaitForHandleSet(handleName, TimeSpanUtility.TimeoutTimeSpanFromTimeout(timeoutMilliseconds, TimeSpanIntervals.Milliseconds), false);
         }

@@ -421,13 +421,13 @@ namespace Tallavel.InventoryModule.Utilities
 					viableSnapshot ||
 					
 					// Was a host name set and does it differ from the network adapter ip address (if any)
-					(!String.IsNullOrEmpty(hostName) && networkInterface.Pv4Address != null &&
-						hostName != networkInterface.Pv4Address.ToString()) ||
+					(!String.IsNullOrEmpty(hostName) && networkInterface.Ipv4Address != null &&
+						hostName != networkInterface.Ipv4Address.ToString()) ||
 					
 					// Was a name set and does it differ from the network adapter ip address (if any)
 					(!String.IsNullOrEmpty(name) &&
-					 networkInterface.Pv4Address != null &&
-					 (name != networkInterface.Pv4Address.ToString())) ||
+					 networkInterface.Ipv4Address != null &&
+					 (name != networkInterface.Ipv4Address.ToString())) ||
 					
 					// Was a best-good effort method that analyzed a network interface
 					// able to ping something - positive if it is true

@@ -68,11 +68,11 @@ namespace Tallavel.InventoryModule.Storage.Models.CollectionMembers
         }
 
         /// <summary>
-        /// The stored key is "IPs" while the property is Ps, so a rename of either one must keep
+        /// The stored key is "IPs" while the property is Ips, so a rename of either one must keep
         /// the key string as it is.
         /// </summary>
         [SnapshotField("IPs")]
-        public IEnumerable<string> Ps
+        public IEnumerable<string> Ips
         {
             get { return GetSnapshotListValue<string>("IPs"); }
             set { SetSnapshotValue(value, "IPs"); }

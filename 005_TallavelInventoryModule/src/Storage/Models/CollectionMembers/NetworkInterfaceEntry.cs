@@ -74,7 +74,7 @@ namespace Tallavel.InventoryModule.Storage.Models.CollectionMembers
             set => SetSnapshotValue(value, "NetConnectionID");
         }
 
-        public IPAddress Pv4Address
+        public IPAddress Ipv4Address
         {
             get => GetSnapshotIpAddressValue("IPv4Address");
             set => SetSnapshotValue(value, "IPv4Address");

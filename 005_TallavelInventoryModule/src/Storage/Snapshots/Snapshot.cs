@@ -623,34 +623,34 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 
 		public static Snapshot FuseSnapshots(params Snapshot[] snaps)
 		{
-			IDictionary<string, object> dictionary = null;
-			Snapshot snapshot;
-			foreach (Snapshot snapshot2 in snaps)
+			IDictionary<string, object> fusedData = null;
+			Snapshot fused;
+			foreach (Snapshot source in snaps)
 			{
-				if (snapshot2 == null)
+				if (source == null)
 				{
 					continue;
 				}
-				if (dictionary == null)
+				if (fusedData == null)
 				{
-					dictionary = DictionaryUtility.Clone(snapshot2.ScanData);
+					fusedData = DictionaryUtility.Clone(source.ScanData);
 					continue;
 				}
 				try
 				{
-					foreach (string key in snapshot2.ScanData.Keys)
+					foreach (string key in source.ScanData.Keys)
 					{
-						if (dictionary.ContainsKey(key))
+						if (fusedData.ContainsKey(key))
 						{
-							ICollection collection = snapshot2.ScanData[key] as ICollection;
-							if (snapshot2.ScanData[key] == null || (collection != null && collection.Count == 0))
+							ICollection collection = source.ScanData[key] as ICollection;
+							if (source.ScanData[key] == null || (collection != null && collection.Count == 0))
 							{
 								continue;
 							}
 						}
-						object obj = snapshot2.ScanData[key];
-						object obj2 = (obj != null && (obj is IList || obj is IDictionary)) ? ((obj is IList) ? (object)ListUtility.Clone((IList)obj) : (object)DictionaryUtility.Clone((IDictionary)obj)) : obj;
-						DictionaryUtility.SetValue(dictionary, key, obj2);
+						object value = source.ScanData[key];
+						object copy = (value != null && (value is IList || value is IDictionary)) ? ((value is IList) ? (object)ListUtility.Clone((IList)value) : (object)DictionaryUtility.Clone((IDictionary)value)) : value;
+						DictionaryUtility.SetValue(fusedData, key, copy);
 					}
 				}
 				catch (Exception exception)
@@ -659,22 +659,22 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					_logger.Error(exception, "Error occurred when fusing snapshots:");
 				}
 			}
-			if (dictionary == null)
+			if (fusedData == null)
 			{
 				return null;
 			}
-			snapshot = new Snapshot(dictionary, "fused")
+			fused = new Snapshot(fusedData, "fused")
 			{
 				_fusedSnapshots = new List<Snapshot>()
 			};
-			foreach (Snapshot snapshot3 in snaps)
+			foreach (Snapshot source in snaps)
 			{
-				if (snapshot3 != null)
+				if (source != null)
 				{
-					snapshot._fusedSnapshots.Add(snapshot3);
+					fused._fusedSnapshots.Add(source);
 				}
 			}
-			return snapshot;
+			return fused;
 		}
 
 		public Snapshot()
@@ -698,10 +698,10 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 		public void LogSnapshot()
 		{
 			_logger.Info("Writing out scan results of {0} to a file...", Identifier);
-			string text = ToJson();
-			if (!string.IsNullOrEmpty(text) && text.Length > 2)
+			string json = ToJson();
+			if (!string.IsNullOrEmpty(json) && json.Length > 2)
 			{
-				LogFile.DumpFileLog(text, "scan", GlobalStore.Instance.LogAllScans);
+				LogFile.DumpFileLog(json, "scan", GlobalStore.Instance.LogAllScans);
 			}
 			else
 			{
@@ -735,10 +735,10 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 				}
 			};
 			Comparator(oldSnapshot, comparer);
-			Snapshot added2 = new Snapshot(added, "");
-			Snapshot removed2 = new Snapshot(removed, "");
-			Snapshot updated2 = new Snapshot(updated, "");
-			return new SnapshotDiff(oldSnapshot, this, updated2, added2, removed2);
+			Snapshot addedSnapshot = new Snapshot(added, "");
+			Snapshot removedSnapshot = new Snapshot(removed, "");
+			Snapshot updatedSnapshot = new Snapshot(updated, "");
+			return new SnapshotDiff(oldSnapshot, this, updatedSnapshot, addedSnapshot, removedSnapshot);
 		}
 
 		public SnapshotDiff GetDiffSince(IDictionary<string, object> oldSnapshotData)
@@ -767,8 +767,8 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 				{
 					Action<string, object, object, CompareState> action = doCompare;
 					string key = propertyInfo.GetCustomAttribute<SnapshotElement>().Key;
-					object value = propertyInfo.GetValue(this);
-					object value2 = propertyInfo.GetValue(old);
+					object newValue = propertyInfo.GetValue(this);
+					object oldValue = propertyInfo.GetValue(old);
 					CompareState type;
 					if (!propertyInfo.GetValue(this).Equals(propertyInfo.GetValue(old)))
 					{
@@ -778,7 +778,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					{
 						type = CompareState.Equal;
 					}
-					action(key, value, value2, type);
+					action(key, newValue, oldValue, type);
 				}
 			}
 			MethodInfo[] array = methods;
@@ -787,19 +787,19 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 				if (methodInfo.GetCustomAttribute<SnapshotElement>() != null)
 				{
 					Action<string, object, object, CompareState> action2 = doCompare;
-					string key2 = methodInfo.GetCustomAttribute<SnapshotElement>().Key;
-					object value3 = methodInfo.Invoke(this, null);
-					object value4 = methodInfo.Invoke(old, null);
-					CompareState type2;
+					string key = methodInfo.GetCustomAttribute<SnapshotElement>().Key;
+					object newValue = methodInfo.Invoke(this, null);
+					object oldValue = methodInfo.Invoke(old, null);
+					CompareState type;
 					if (!methodInfo.Invoke(this, null).Equals(methodInfo.Invoke(old, null)))
 					{
-						type2 = CompareState.Updated;
+						type = CompareState.Updated;
 					}
 					else
 					{
-						type2 = CompareState.Equal;
+						type = CompareState.Equal;
 					}
-					action2(key2, value3, value4, type2);
+					action2(key, newValue, oldValue, type);
 				}
 			}
 		}

@@ -270,8 +270,7 @@ namespace Tallavel.InventoryModule.Utilities
 				}
                 CheckState(listenForPause: false);
 
-                Task[] tasks = Tasks;
-				Task.WaitAll(tasks);
+				Task.WaitAll(Tasks);
 
                 EndTime = DateTime.Now;
 

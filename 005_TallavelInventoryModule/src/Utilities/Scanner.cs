@@ -207,12 +207,10 @@ namespace Tallavel.InventoryModule.Utilities
 
                 IDictionary<string, object> eventArguments =
                     _scriptRunner.ConstructEventScanArguments(hours, limit, types, id, include);
-                Snapshot snap =
-                    new Snapshot(this.Run(
+                return new Snapshot(this.Run(
                         EVENT_SCAN_NAME,
                         eventArguments),
                         "event");
-                return snap;
             }
             finally
             {

@@ -678,7 +678,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 		}
 
 		public Snapshot()
-			: this(new Dictionary<string, object>(), (string)null)
+			: this(new Dictionary<string, object>(), null)
 		{
 		}
 
@@ -765,7 +765,6 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 			{
 				if (propertyInfo.GetCustomAttribute<SnapshotElement>() != null)
 				{
-					Action<string, object, object, CompareState> action = doCompare;
 					string key = propertyInfo.GetCustomAttribute<SnapshotElement>().Key;
 					object newValue = propertyInfo.GetValue(this);
 					object oldValue = propertyInfo.GetValue(old);
@@ -778,15 +777,13 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					{
 						type = CompareState.Equal;
 					}
-					action(key, newValue, oldValue, type);
+					doCompare(key, newValue, oldValue, type);
 				}
 			}
-			MethodInfo[] array = methods;
-			foreach (MethodInfo methodInfo in array)
+			foreach (MethodInfo methodInfo in methods)
 			{
 				if (methodInfo.GetCustomAttribute<SnapshotElement>() != null)
 				{
-					Action<string, object, object, CompareState> action2 = doCompare;
 					string key = methodInfo.GetCustomAttribute<SnapshotElement>().Key;
 					object newValue = methodInfo.Invoke(this, null);
 					object oldValue = methodInfo.Invoke(old, null);
@@ -799,7 +796,7 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 					{
 						type = CompareState.Equal;
 					}
-					action2(key, newValue, oldValue, type);
+					doCompare(key, newValue, oldValue, type);
 				}
 			}
 		}

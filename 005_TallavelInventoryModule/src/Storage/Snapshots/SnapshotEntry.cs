@@ -151,18 +151,18 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
 
             foreach (PropertyInfo property in properties)
             {
-                var snapshot = property.GetCustomAttribute<SnapshotField>();
+                var field = property.GetCustomAttribute<SnapshotField>();
 
-                if (snapshot != null)
-                    snapshotDictionary[snapshot.Key] = property.GetValue(this);
+                if (field != null)
+                    snapshotDictionary[field.Key] = property.GetValue(this);
             }
 
             foreach (MethodInfo method in methods)
             {
-                var snapshot = method.GetCustomAttribute<SnapshotField>();
+                var field = method.GetCustomAttribute<SnapshotField>();
 
-                if (snapshot != null)
-                    snapshotDictionary[snapshot.Key] = method.Invoke(this, null);
+                if (field != null)
+                    snapshotDictionary[field.Key] = method.Invoke(this, null);
             }
 
             return dictionarySnapshotScan;
@@ -237,45 +237,45 @@ namespace Tallavel.InventoryModule.Storage.Snapshots
             var properties = GetType().GetProperties();
             foreach (PropertyInfo property in properties)
             {
-                var snapshot = property.GetCustomAttribute<SnapshotField>();
-                if (snapshot != null)
+                var field = property.GetCustomAttribute<SnapshotField>();
+                if (field != null)
                 {
                     object newVal = property.GetValue(this);
                     object oldVal = old != null ? property.GetValue(old) : null;
 
                     if (newVal == null && oldVal == null || ( newVal != null && newVal.Equals(oldVal)))
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Equal);
                     }
                     else if (IsListType(newVal) && ListUtility.IsEqual((List<Object>) ListUtility.ConvertToList(newVal), (List<Object>) ListUtility.ConvertToList(oldVal)))
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Equal);
                     }
                     else
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Updated);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Updated);
                     }
                 }
             }
             foreach (MethodInfo method in methods)
             {
-                var snapshot = method.GetCustomAttribute<SnapshotField>();
-                if (snapshot != null)
+                var field = method.GetCustomAttribute<SnapshotField>();
+                if (field != null)
                 {
                     var newVal = method.Invoke(this, null);
                     var oldVal = old != null ? method.Invoke(old, null) : null;
 
                     if (newVal == null && oldVal == null || (newVal != null && newVal.Equals(oldVal)))
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Equal);
                     }
                     else if (IsListType(newVal) && ListUtility.IsEqual((List<Object>) ListUtility.ConvertToList(newVal), (List<Object>) ListUtility.ConvertToList(oldVal)))
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Equal);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Equal);
                     }
                     else
                     {
-                        doCompare.Invoke(snapshot.Key, oldVal, newVal, CompareState.Updated);
+                        doCompare.Invoke(field.Key, oldVal, newVal, CompareState.Updated);
                     }
                 }
             }

@@ -384,13 +384,13 @@ namespace Tallavel.InventoryModule.Utilities.DataScrubber
 
                 foreach (var detection in snap.NetworkUsageDetections.Entries)
                 {
-                    var serializedDetection = this.Serializer.SerializeNetworkUsageDetection(detection, action);
+                    var serializedDetections = this.Serializer.SerializeNetworkUsageDetection(detection, action);
 
-                    if (serializedDetection != null && serializedDetection.Count > 0)
+                    if (serializedDetections != null && serializedDetections.Count > 0)
                     {
-                        foreach (var serializedDetections in serializedDetection)
+                        foreach (var serializedDetection in serializedDetections)
                         {
-                            serializedData.Add(serializedDetections);
+                            serializedData.Add(serializedDetection);
                         }
                     }
                 }

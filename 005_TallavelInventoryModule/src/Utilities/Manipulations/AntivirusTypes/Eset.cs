@@ -9,13 +9,13 @@ namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
     {
         public Eset(Software softwareEntry, string name, string vendor, string version) : base(softwareEntry, name, vendor, version)
         {
-            var lu = GetRegistryKey(@"Software\ESET\ESET Security\CurrentVersion\Plugins\01000400\Settings", "LastUpdate");
+            var lastUpdate = GetRegistryKey(@"Software\ESET\ESET Security\CurrentVersion\Plugins\01000400\Settings", "LastUpdate");
 
-            if (lu != null)
+            if (lastUpdate != null)
             {
-                if (DateTime.TryParse(lu.ToString(), out var lud))
+                if (DateTime.TryParse(lastUpdate.ToString(), out var lastUpdateDate))
                 {
-                    var daysSinceUpdate = DateTime.Today.Subtract(lud).TotalDays;
+                    var daysSinceUpdate = DateTime.Today.Subtract(lastUpdateDate).TotalDays;
                     UpToDate = daysSinceUpdate < 4 ? 1 : 0;
 
                     Logger.Debug("Eset last update was {0} -> up_to_date = {1}", daysSinceUpdate, UpToDate);
@@ -27,15 +27,15 @@ namespace Tallavel.InventoryModule.Utilities.Manipulations.AntivirusTypes
             }
             else
             {
-                var sv = GetRegistryKey(@"Software\ESET\ESET Security\CurrentVersion\Info", "ScannerVersion");
-                if (sv != null)
+                var scannerVersion = GetRegistryKey(@"Software\ESET\ESET Security\CurrentVersion\Info", "ScannerVersion");
+                if (scannerVersion != null)
                 {
-                    var svs = sv.ToString();
-                    var svm = Regex.Match(svs, @"\((\d+)\)");
-                    if (svm.Success)
+                    var scannerVersionText = scannerVersion.ToString();
+                    var versionDateMatch = Regex.Match(scannerVersionText, @"\((\d+)\)");
+                    if (versionDateMatch.Success)
                     {
-                        var dfd = DateTime.ParseExact(svm.Groups[1].Value, "yyyyMMdd", CultureInfo.InvariantCulture);
-                        var daysSinceUpdate = DateTime.Today.Subtract(dfd).TotalDays;
+                        var definitionDate = DateTime.ParseExact(versionDateMatch.Groups[1].Value, "yyyyMMdd", CultureInfo.InvariantCulture);
+                        var daysSinceUpdate = DateTime.Today.Subtract(definitionDate).TotalDays;
                         UpToDate = daysSinceUpdate < 4 ? 1 : 0;
 
                         Logger.Debug("Eset last update was {0} -> up_to_date = {1}", daysSinceUpdate, UpToDate);

@@ -179,7 +179,7 @@ namespace Tallavel.InventoryModule.Utilities
 		}
 		
 		/// <summary>
-		/// Cancels the ScanMgr task.
+		/// Cancels the scan.
 		/// </summary>
 		public void Cancel()
 		{

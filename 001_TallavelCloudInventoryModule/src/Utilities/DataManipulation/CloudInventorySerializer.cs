@@ -32,7 +32,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
             }
         }
         private const string DATE_TO_STRING_FORMAT = "yyyy-MM-ddTHH:mm:ssZ";
-        private static readonly string _networkInterfaceDelimeter = " ";
+        private static readonly string _networkInterfaceDelimiter = " ";
 
         /// <summary>
         /// Serialization for antivirus products, following the inventory payload schema.
@@ -233,7 +233,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
             
             if (networkInterface.DefaultIpGateway != null)
             {
-                jsonApiEntry.SetAttribute("gateway", String.Join(_networkInterfaceDelimeter, networkInterface.DefaultIpGateway.ToString()));
+                jsonApiEntry.SetAttribute("gateway", String.Join(_networkInterfaceDelimiter, networkInterface.DefaultIpGateway.ToString()));
             }
 
             if (networkInterface.IpAddress == null || !networkInterface.IpAddress.Any())
@@ -270,9 +270,9 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
         /// <summary>
         /// Convert a boolean to a lowercase string within a JsonApiEntry
         /// </summary>
-        private string FormatBoolean(bool p)
+        private string FormatBoolean(bool value)
         {
-            if (p)
+            if (value)
             {
                 return "true";
             }

@@ -126,10 +126,10 @@ namespace Tallavel.CloudInventoryModule.Utilities.Api
             }
         }
 
-        private static void HandleScanSuccess(Tallavel.InventoryModule.Storage.Snapshots.Snapshot s)
+        private static void HandleScanSuccess(Tallavel.InventoryModule.Storage.Snapshots.Snapshot scan)
         {
             Store.HasSentData = true;
-            Store.LastScan = JsonConvert.SerializeObject(s.ScanData);
+            Store.LastScan = JsonConvert.SerializeObject(scan.ScanData);
             Store.Save();
         }
 

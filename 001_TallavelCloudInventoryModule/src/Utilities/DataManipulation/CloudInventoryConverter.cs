@@ -260,7 +260,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
                 var outputList = new List<JsonApiEntry>();
                 foreach (var entry in snap.LogicalDisks.Entries)
                 {
-                    var diskIndex = -1;
+                    var hardDiskId = -1;
                     foreach (var logDisk in FullScanData.LogicalDisks.Entries)
                     {
                         if (logDisk.Id() == entry.Id())
@@ -272,10 +272,10 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
                     {
                         if (disk.Index == entry.DiskIndex)
                         {
-                            diskIndex = disk.Id();
+                            hardDiskId = disk.Id();
                         }
                     }
-                    outputList.Add(Serializer.SerializeLogicalDisk(entry, action, diskIndex));
+                    outputList.Add(Serializer.SerializeLogicalDisk(entry, action, hardDiskId));
                 }
                 return outputList;
             }

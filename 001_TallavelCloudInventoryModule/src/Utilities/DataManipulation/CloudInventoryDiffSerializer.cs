@@ -96,7 +96,7 @@ namespace Tallavel.CloudInventoryModule.Utilities.DataManipulation
 
             foreach (var key in data.Attributes.Keys)
             {
-                if ((data)[key] != null)
+                if (data[key] != null)
                 {
                     newEntry.SetAttribute(key, data[key]);
                 }

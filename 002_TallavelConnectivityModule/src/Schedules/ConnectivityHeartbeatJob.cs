@@ -31,7 +31,7 @@ namespace Tallavel.ConnectivityModule.Schedules
         /// </summary>
         public static TimeSpan HeartbeatTimeout
         {
-            // With an HttpTimeout of 30 s this gives 210 s.
+            // With an HttpTimeout of one minute this gives seven minutes.
             get { return HttpHelper.HttpTimeout.Multiply(7); }
         }
         public static Mutex Mutex { get; private set; }

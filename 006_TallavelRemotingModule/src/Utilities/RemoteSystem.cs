@@ -100,8 +100,7 @@ namespace Tallavel.RemotingModule.Utilities {
             }
 
             try {
-                var tasks = pingTasks;
-                Task.WaitAll(tasks, SWEEP_TIMEOUT);
+                Task.WaitAll(pingTasks, SWEEP_TIMEOUT);
             } catch (AggregateException ex) {
                 TelemetryApi.Instance.SendException(ex);
                 _logger.Error(ex, "Exception while waiting on pings");

@@ -50,8 +50,7 @@ namespace Tallavel.RemotingModule.Utilities {
 
         public static async Task<IPAddress> ResolveAddressAsync(string hostname) {
             var dnsEntry = await Dns.GetHostEntryAsync(hostname);
-            var address = dnsEntry.AddressList.First(i => i.AddressFamily == AddressFamily.InterNetwork);
-            return address;
+            return dnsEntry.AddressList.First(i => i.AddressFamily == AddressFamily.InterNetwork);
         }
 
         public static Task<PingReply> PingAsync(string host) {
@@ -67,8 +66,7 @@ namespace Tallavel.RemotingModule.Utilities {
             _logger.Debug("Sending ping to {0}", host);
 
             var reply = ping.Send(host);
-            var response = new PingResponse(reply);
-            return response;
+            return new PingResponse(reply);
         }
 
         public static PingResponse Ping(IPAddress address) => Ping(address.ToString());

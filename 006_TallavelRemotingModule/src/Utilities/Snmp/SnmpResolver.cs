@@ -44,9 +44,9 @@ namespace Tallavel.RemotingModule.Utilities.Snmp {
             }
 
             oid = oid.Replace("1.3.6.1.4.1.", "");
-            var _section = oid.Split('.');
+            var sections = oid.Split('.');
 
-            var company = _section[0];
+            var company = sections[0];
             return company;
         }
         

@@ -156,7 +156,7 @@ namespace Tallavel.Tests
                 state["agent_download"] = url + "downloads/Installer.msi";
                 File.WriteAllText(StatePath, state.ToString());
 
-                var config = JObject.Parse(File.ReadAllText(Path.Combine(root.FullName, "007_TallavelAgentShell", "config.json")));
+                var config = JObject.Parse(File.ReadAllText(Path.Combine(root.FullName, "Tallavel.AgentShell", "config.json")));
                 config["BaseUrl"] = url;
                 config["Key"] = SITE_KEY;
                 config["EnabledModules"] = new JArray(MODULES.Concat(new[] { "unsigned" }));

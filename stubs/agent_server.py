@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the agent server (PLAN section 6): it registers agents, answers their heartbeats and
+"""Stand-in for the agent server: it registers agents, answers their heartbeats and
 configuration requests and takes the data they post. Python's standard library only; https only.
 
     python3 stubs/agent_server.py --state state.json [--port 8443] [--log requests.log]
